@@ -1,0 +1,23 @@
+using Almebex.Bcl.Protocol.Packets;
+using Almebex.Bcl.Protocol.Packets.Structure;
+using Almebex.Bcl.Security.Symmetric;
+
+namespace Almebex.Bcl.Dataflow.Pipeline.Receive
+{
+	public partial class Decryptor : TransformingElement<IRawPacket, IRawPacket>
+	{
+		protected IDecryptor Decrypt { get; }
+
+		protected override IRawPacket Transform(IRawPacket Item)
+		{
+			Item.SetPacketPart(KnownPacketParts.PlainData, Decrypt.Decrypt(Item.GetPacketPart(KnownPacketParts.EncryptedData)));
+
+			return Item;
+		}
+
+		protected override IPipelineConsumerProducer<IRawPacket, IRawPacket> RecreateProducerConsumer()
+		{
+			return new Decryptor(Settings, Decrypt);
+		}
+	}
+}

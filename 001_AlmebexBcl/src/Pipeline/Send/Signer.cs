@@ -1,0 +1,24 @@
+using Almebex.Bcl.Logging;
+using Almebex.Bcl.Protocol.Packets;
+using Almebex.Bcl.Protocol.Packets.Structure;
+using Almebex.Bcl.Security.Authentication;
+
+namespace Almebex.Bcl.Dataflow.Pipeline.Send
+{
+	public partial class Signer : TransformingElement<IRawPacket, IRawPacket>
+	{
+		protected virtual IMessageSigner MessageSigner { get; }
+
+		protected override IRawPacket Transform(IRawPacket Item)
+		{
+			Item.SetPacketPart(KnownPacketParts.Mac, MessageSigner.CalculateSignature(Item.GetPacketPart(KnownPacketParts.MacBase)));
+			return Item;
+
+		}
+
+		protected override IPipelineConsumerProducer<IRawPacket, IRawPacket> RecreateProducerConsumer()
+		{
+			return new Signer(Settings, MessageSigner);
+		}
+	}
+}

@@ -1,0 +1,10 @@
+using System.Xml.Linq;
+
+namespace Almebex.Bcl.Security.Utility
+{
+	public interface IKeyExchangeParameters
+	{
+		XElement GetXml();
+		byte[] GetBinary();
+	}
+}

@@ -1,0 +1,7 @@
+namespace Almebex.Bcl.Security.Utility
+{
+	public interface IParalleliseable
+	{
+		bool IsParalleliseable { get; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace Almebex.Bcl.Utility.Arrays
+{
+	public interface IArrayFactory
+	{
+		IArray CreateNew(int Length);
+	}
+}

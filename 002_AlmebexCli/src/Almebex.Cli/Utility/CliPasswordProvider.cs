@@ -1,0 +1,103 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Almebex.Bcl.Security.Authentication;
+using Almebex.Bcl.Security.KeyDerivation;
+using Almebex.Bcl.Utility;
+using Almebex.Cli.Common;
+
+namespace Almebex.Cli.Utility
+{
+    internal class CliPasswordProvider : IPasswordProvider
+    {
+        public static void TryRepeatedly(Action Action)
+        {
+            bool Repeat = true;
+            do
+            {
+                try
+                {
+                    Action.Invoke();
+                    Repeat = false;
+                }
+                catch (MessageAuthenticationFailedException Exception)
+                {
+                    CliLogger.Log("An error occured during password input, probably caused by an incorrect password.", Exception);
+                    ConsoleWriter.Write("The password provided was probably incorrect. Try again? [Y / n] ");
+                    ConsoleReader.RequestInput();
+
+                    if (string.Equals(ConsoleReader.GetNextLine(CancellationToken.None), "N", StringComparison.OrdinalIgnoreCase))
+                    {
+                        CliLogger.Log("The user aborted the password input.");
+                        throw;
+                    }
+
+                    CliLogger.Log("The user re-tried the password input.");
+                }
+                catch (AggregateException Exception) when (Exception.InnerException is MessageAuthenticationFailedException)
+                {
+                    CliLogger.Log("An error occured during password input, probably caused by an incorrect password.", Exception);
+                    ConsoleWriter.Write("The password provided was probably incorrect. Try again? [Y / n] ");
+                    ConsoleReader.RequestInput();
+
+                    if (string.Equals(ConsoleReader.GetNextLine(CancellationToken.None), "N", StringComparison.OrdinalIgnoreCase))
+                    {
+                        CliLogger.Log("The user aborted the password input.");
+                        throw;
+                    }
+
+                    CliLogger.Log("The user re-tried the password input.");
+                }
+                catch (Exception Exception)
+                {
+                    CliLogger.Log("An error occured during password input.", Exception);
+                    ConsoleWriter.Write("An error occured during password processing. Try again? [y / N] ");
+                    ConsoleReader.RequestInput();
+
+                    if (string.Equals(ConsoleReader.GetNextLine(CancellationToken.None), "Y", StringComparison.OrdinalIgnoreCase))
+                        CliLogger.Log("The user re-tried the password input.");
+                    else
+                    {
+                        CliLogger.Log("The user aborted the password input.");
+                        throw;
+                    }
+                }
+
+            } while (Repeat);
+        }
+
+
+        public Task<byte[]> GetPasswordAsync(CancellationToken Cancel)
+        {
+            bool Matched;
+            byte[] P1;
+            
+            do
+            {
+                ConsoleWriter.Write("Please enter your password: ");
+                P1 = ConsoleReader.GetPassword();
+                ConsoleWriter.WriteLine();
+
+                ConsoleWriter.Write("Enter the password again: ");
+                byte[] P2 = ConsoleReader.GetPassword();
+                ConsoleWriter.WriteLine();
+
+                Matched = ArrayUtilities.Compare(P1, P2);
+
+                if (Matched)
+                    ArrayUtilities.Destroy(P2);
+                else
+                {
+                    ArrayUtilities.Destroy(P1);
+                    ArrayUtilities.Destroy(P2);
+
+                    ConsoleWriter.WriteLine("The provided passwords did not match. Please try again.");
+                }
+
+            } while (!Matched && !Cancel.IsCancellationRequested);
+
+
+            return Task.FromResult(P1);
+        }
+    }
+}
