@@ -1,3 +1,4 @@
+using System;
 using Almebex.Bcl.Dataflow.Pipeline;
 using Almebex.Bcl.Logging;
 using Almebex.Bcl.Protocol.Packets;
@@ -10,6 +11,12 @@ namespace Almebex.Bcl.Dataflow.Pipeline.Send
 	public partial class Encryptor : TransformingElement<IRawPacket, IRawPacket>
 	{
 		protected IEncryptor Encrypt { get; }
+
+		public Encryptor(PipelineSettings Settings, IEncryptor Encrypt)
+			: base(Settings, Encrypt.IsParalleliseable ? Settings.Parallelism : 1)
+		{
+			this.Encrypt = Encrypt ?? throw new ArgumentNullException(nameof(Encrypt));
+		}
 
 		protected override IRawPacket Transform(IRawPacket Item)
 		{

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Almebex.Bcl.Protocol;
+using FeatureFlags = Almebex.Bcl.Protocol.FeatureFlags;
 using Almebex.Bcl.Security.KeyDerivation.Argon2;
 
 namespace Almebex.Cli

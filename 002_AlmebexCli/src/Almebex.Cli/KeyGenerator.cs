@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using Almebex.Bcl.HighLevel.Utility;
 using Almebex.Bcl.Protocol;
+using FeatureFlags = Almebex.Bcl.Protocol.FeatureFlags;
 using Almebex.Bcl.Security.Certificate;
 using Almebex.Bcl.Security.KeyDerivation.Argon2;
 using Almebex.Bcl.Security.Storage;
@@ -204,15 +205,15 @@ namespace Almebex.Cli
             switch (Arguments[4].ToLower())
             {
                 case "i":
-                    Type = Argon2Type.Argon2i;
+                    Type = Argon2Type.i;
                     break;
 
                 case "d":
-                    Type = Argon2Type.Argon2d;
+                    Type = Argon2Type.d;
                     break;
 
                 case "id":
-                    Type = Argon2Type.Argon2id;
+                    Type = Argon2Type.id;
                     break;
 
                 default:

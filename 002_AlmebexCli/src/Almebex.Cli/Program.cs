@@ -45,6 +45,7 @@ namespace Almebex.Cli
                     break;
 
                 case "i":
+                case "-i":
                 case "initiate":
                     InitiatorSettings ISettings;
 
@@ -72,6 +73,7 @@ namespace Almebex.Cli
                     break;
 
                 case "l":
+                case "-l":
                 case "listen":
                     ListenerSettings LSettings;
                     try

@@ -15,7 +15,7 @@ namespace Almebex.Bcl.Utility
             return (NonPooledArray)Array;
         }
 
-        public static byte[] Concatenate(IUnControlledArray Array1, byte[] Array2)
+        public static byte[] Concatenate(this IUnControlledArray Array1, byte[] Array2)
         {
             byte[] Output = new byte[Array1.Count + Array2.Length];
 
@@ -57,7 +57,7 @@ namespace Almebex.Bcl.Utility
             return Output;
         }
 
-        public static IArray Concatenate(IArrayFactory ArrayFactory, params IUnControlledArray[] Arrays)
+        public static IArray Concatenate(this IArrayFactory ArrayFactory, params IUnControlledArray[] Arrays)
         {
             int OutputLength = Arrays.Sum(x => x.Count);
             IArray Output = ArrayFactory.CreateNew(OutputLength);
@@ -73,7 +73,7 @@ namespace Almebex.Bcl.Utility
             return Output;
         }
 
-        public static IArray Concatenate(IArrayFactory ArrayFactory, params byte[][] Arrays)
+        public static IArray Concatenate(this IArrayFactory ArrayFactory, params byte[][] Arrays)
         {
             int OutputLength = Arrays.Sum(x => x.Length);
             IArray Output = ArrayFactory.CreateNew(OutputLength);
@@ -89,7 +89,7 @@ namespace Almebex.Bcl.Utility
             return Output;
         }
 
-        public static byte[] Concatenate(IEnumerable<byte[]> Arrays)
+        public static byte[] Concatenate(this IEnumerable<byte[]> Arrays)
         {
             byte[] Output = new byte[Arrays.Sum(x => x.Length)];
 
@@ -103,7 +103,7 @@ namespace Almebex.Bcl.Utility
             return Output;
         }
 
-        public static IArray Concatenate(IArrayFactory ArrayFactory, IEnumerable<IUnControlledArray> Arrays)
+        public static IArray Concatenate(this IArrayFactory ArrayFactory, IEnumerable<IUnControlledArray> Arrays)
         {
             int OutputLength = Arrays.Sum(x => x.Count);
             IArray Output = ArrayFactory.CreateNew(OutputLength);
@@ -118,31 +118,31 @@ namespace Almebex.Bcl.Utility
             return Output;
         }
 
-        public static byte[] Copy(byte[] Array)
+        public static byte[] Copy(this byte[] Array)
         {
             return Copy(Array, 0, Array.Length);
         }
 
-        public static byte[] Copy(byte[] Array, int Offset, int Count)
+        public static byte[] Copy(this byte[] Array, int Offset, int Count)
         {
             byte[] Output = new byte[Count];
             System.Buffer.BlockCopy(Array, Offset, Output, 0, Output.Length);
             return Output;
         }
 
-        public static byte[] Copy(IUnControlledArray Array, int Offset, int Count)
+        public static byte[] Copy(this IUnControlledArray Array, int Offset, int Count)
         {
             byte[] Output = new byte[Count];
             System.Buffer.BlockCopy(Array.GetUnderlyingArray(), Offset, Output, 0, Output.Length);
             return Output;
         }
 
-        public static IArray Copy(IUnControlledArray Array, IArrayFactory ArrayFactory)
+        public static IArray Copy(this IUnControlledArray Array, IArrayFactory ArrayFactory)
         {
             return Copy(Array, 0, Array.Count, ArrayFactory);
         }
 
-        public static IArray Copy(IUnControlledArray Array, int Offset, int Count, IArrayFactory ArrayFactory)
+        public static IArray Copy(this IUnControlledArray Array, int Offset, int Count, IArrayFactory ArrayFactory)
         {
             IArray Output = ArrayFactory.CreateNew(Count);
             System.Buffer.BlockCopy(Array.GetUnderlyingArray(), Offset, Output.GetUnderlyingArray(), 0, Output.Count);
@@ -150,7 +150,7 @@ namespace Almebex.Bcl.Utility
         }
 
         [MethodImpl(MethodImplOptions.NoOptimization)]
-        public static void Destroy(byte[] Array)
+        public static void Destroy(this byte[] Array)
         {
             for (int i = 0; i < Array.Length; i++)
             {
@@ -176,7 +176,7 @@ namespace Almebex.Bcl.Utility
         }
 
         [MethodImpl(MethodImplOptions.NoOptimization)]
-        public static void Destroy<T>(T[] Array) where T : struct
+        public static void Destroy<T>(this T[] Array) where T : struct
         {
             for (int i = 0; i < Array.Length; i++)
             {
@@ -185,7 +185,7 @@ namespace Almebex.Bcl.Utility
         }
 
         [MethodImpl(MethodImplOptions.NoOptimization)]
-        public static bool CompareConstantTime(byte[] Array1, byte[] Array2)
+        public static bool CompareConstantTime(this byte[] Array1, byte[] Array2)
         {
             if (Array1 == null)
             {
@@ -211,7 +211,7 @@ namespace Almebex.Bcl.Utility
         }
 
         [MethodImpl(MethodImplOptions.NoOptimization)]
-        public static bool CompareConstantTime(byte[] Array1, IUnControlledArray Array2)
+        public static bool CompareConstantTime(this byte[] Array1, IUnControlledArray Array2)
         {
             if (Array1 == null)
             {
@@ -236,7 +236,7 @@ namespace Almebex.Bcl.Utility
             return bitsToLookAt == 0;
         }
 
-        public static bool Compare<T>(IReadOnlyList<T> Array1, IReadOnlyList<T> Array2) where T : IEquatable<T>
+        public static bool Compare<T>(this IReadOnlyList<T> Array1, IReadOnlyList<T> Array2) where T : IEquatable<T>
         {
             if (Array1 == null)
             {
@@ -262,7 +262,7 @@ namespace Almebex.Bcl.Utility
             return true;
         }
 
-        public static bool Compare<T>(T[] Array1, T[] Array2) where T : IEquatable<T>
+        public static bool Compare<T>(this T[] Array1, T[] Array2) where T : IEquatable<T>
         {
             if (Array1 == null)
             {
@@ -288,7 +288,7 @@ namespace Almebex.Bcl.Utility
             return true;
         }
 
-        public static bool Compare(IUnControlledArray Array1, IUnControlledArray Array2)
+        public static bool Compare(this IUnControlledArray Array1, IUnControlledArray Array2)
         {
             if (Array1 == null)
             {
@@ -314,7 +314,7 @@ namespace Almebex.Bcl.Utility
             return true;
         }
 
-        public static bool Compare(SecureString String1, SecureString String2)
+        public static bool Compare(this SecureString String1, SecureString String2)
         {
             if (String1 == null)
             {

@@ -1,6 +1,5 @@
 using System;
 using Almebex.Bcl.Communication.Utility;
-using Almebex.Bcl.Traits;
 using Almebex.Bcl.Utility;
 using Almebex.Bcl.Utility.Arrays;
 

@@ -4,15 +4,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
-using Almebex.Bcl.Cryptography.Provider;
+using Almebex.Bcl.Communication.Utility;
 using Almebex.Bcl.Dataflow;
-using Almebex.Bcl.Extensions;
-using Almebex.Bcl.Io;
 using Almebex.Bcl.Logging;
 using Almebex.Bcl.Protocol;
 using Almebex.Bcl.Protocol.Packets;
 using Almebex.Bcl.Protocol.FeatureFlags;
-using Almebex.Bcl.Security.Cryptography;
 using Almebex.Bcl.Security.KeyExchange;
 using Almebex.Bcl.Security.Utility;
 using Almebex.Bcl.Utility;
@@ -62,6 +59,23 @@ namespace Almebex.Bcl.Communication.KeyExchange
         ///     The received DH parameters.
         /// </summary>
         public IDiffieHellmannParameters Parameters { get; protected set; }
+
+        /// <summary>
+        ///     Creates a new <see cref="DhExchangeListener" />.
+        /// </summary>
+        /// <param name="Context">The underlying communication context.</param>
+        /// <param name="Flag">Type of key exchange.</param>
+        /// <param name="OwnSalt">Own random salt bytes used to derive the key.</param>
+        /// <param name="DhType">Key exchange method name. (DH or EC-DH)</param>
+        /// <param name="Cipher">Cipher method name.</param>
+        /// <param name="ArrayFactory">Architecture specific array factory.</param>
+        public DhExchangeListener(ICommunicationContext Context, KeyExchangeFlag Flag, byte[] OwnSalt, byte[] DhType, byte[] Cipher, IArrayFactory ArrayFactory) : base(Context, OwnSalt, DhType, Cipher, Flag.IsPasswordNeeded, ArrayFactory)
+        {
+            if (!SupportedExchangeTypes.Contains(Flag))
+                throw new NotSupportedException("The provided exchange method is not supported.");
+
+            this.Flag = Flag;
+        }
 
         /// <summary>
         ///     Await the initial key exchange packet containing the DH parameters, the public value, the salt and the exchange

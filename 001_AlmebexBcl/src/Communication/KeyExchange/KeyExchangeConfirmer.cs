@@ -3,7 +3,6 @@ using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using Almebex.Bcl.Communication.Utility;
 using Almebex.Bcl.Dataflow;
-using Almebex.Bcl.Extensions;
 using Almebex.Bcl.Logging;
 using Almebex.Bcl.Protocol;
 using Almebex.Bcl.Protocol.Packets;

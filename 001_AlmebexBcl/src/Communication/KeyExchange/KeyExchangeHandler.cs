@@ -65,6 +65,21 @@ namespace Almebex.Bcl.Communication.KeyExchange
         public PipelineSettings Settings { get; }
         public bool IsPasswordAcquirerNeeded { get { return Exchange.IsPasswordNeeded; } }
 
+        public KeyExchangeHandler(KeyExchangeFlag Exchange, CipherFlag Cipher, PipelineSettings Settings, ICipherFactory CipherFactory, IArrayFactory ArrayFactory)
+            : this(Exchange, Cipher, Settings, CipherFactory, ArrayFactory, null)
+        {
+        }
+
+        public KeyExchangeHandler(KeyExchangeFlag Exchange, CipherFlag Cipher, PipelineSettings Settings, ICipherFactory CipherFactory, IArrayFactory ArrayFactory, IKeyExchangeParameters Parameters)
+        {
+            this.Exchange = Exchange ?? throw new ArgumentNullException(nameof(Exchange));
+            this.Cipher = Cipher ?? throw new ArgumentNullException(nameof(Cipher));
+            this.Settings = Settings ?? throw new ArgumentNullException(nameof(Settings));
+            this.CipherFactory = CipherFactory ?? throw new ArgumentNullException(nameof(CipherFactory));
+            this.ArrayFactory = ArrayFactory ?? throw new ArgumentNullException(nameof(ArrayFactory));
+            this.Parameters = Parameters;
+        }
+
         public virtual void InitialisePasswordAcquirer(IPasswordProvider Provider)
         {
             PasswordProvider = Provider ?? throw new ArgumentNullException(nameof(Provider));

@@ -1,3 +1,4 @@
+using System;
 using Almebex.Bcl.Logging;
 using Almebex.Bcl.Protocol.Packets;
 using Almebex.Bcl.Protocol.Packets.Structure;
@@ -8,6 +9,12 @@ namespace Almebex.Bcl.Dataflow.Pipeline.Send
 	public partial class Signer : TransformingElement<IRawPacket, IRawPacket>
 	{
 		protected virtual IMessageSigner MessageSigner { get; }
+
+		public Signer(PipelineSettings Settings, IMessageSigner MessageSigner)
+			: base(Settings, MessageSigner.IsParalleliseable ? Settings.Parallelism : 1)
+		{
+			this.MessageSigner = MessageSigner ?? throw new ArgumentNullException(nameof(MessageSigner));
+		}
 
 		protected override IRawPacket Transform(IRawPacket Item)
 		{

@@ -192,5 +192,16 @@ namespace Almebex.Cli.Common
         {
             return AssembleListFromCollection(Items, Item => Item.ToString());
         }
+
+        /// <summary>
+        /// Builds a readable list from the given collection of items via the given selector.
+        /// </summary>
+        /// <typeparam name="T">Type of items.</typeparam>
+        /// <param name="Items">Items to display.</param>
+        /// <param name="Selector">Maps an item to its displayed text.</param>
+        public static string AssembleListFromCollection<T>(IEnumerable<T> Items, Func<T, string> Selector)
+        {
+            return string.Join(", ", Items.Select(Selector));
+        }
     }
 }

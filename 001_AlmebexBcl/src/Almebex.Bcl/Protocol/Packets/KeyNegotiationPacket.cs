@@ -5,7 +5,6 @@ using System.Text;
 using Almebex.Bcl.Protocol.Packets.Structure;
 using Almebex.Bcl.Utility;
 using Almebex.Bcl.Utility.Arrays;
-using Almebex.Bcl.Utility.Verification;
 using Almebex.Bcl.Protocol.FeatureFlags;
 
 namespace Almebex.Bcl.Protocol.Packets

@@ -5,7 +5,6 @@ using Almebex.Bcl.Protocol.Packets.Structure;
 using Almebex.Bcl.Protocol.Transfer;
 using Almebex.Bcl.Utility;
 using Almebex.Bcl.Utility.Arrays;
-using Almebex.Bcl.Utility.Verification;
 
 namespace Almebex.Bcl.Protocol.Packets
 {

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Almebex.Bcl.Logging;
 using Almebex.Bcl.Protocol.Packets.Structure;
-using Almebex.Bcl.Protocol.Security;
 using Almebex.Bcl.Utility;
 using Almebex.Bcl.Utility.Arrays;
-using Almebex.Bcl.Utility.Verification;
 
 namespace Almebex.Bcl.Protocol.Packets
 {

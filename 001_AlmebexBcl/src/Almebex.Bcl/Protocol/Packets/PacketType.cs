@@ -54,7 +54,7 @@ namespace Almebex.Bcl.Protocol.Packets
         /// </summary>
         /// <param name="Type">The type to check.</param>
         /// <returns>True, if the packet is continued.</returns>
-        public static bool IsContinued(IReadOnlyList<byte> Type)
+        public static bool IsContinued(this IReadOnlyList<byte> Type)
         {
             return Type[0] >= 128;
         }
@@ -65,7 +65,7 @@ namespace Almebex.Bcl.Protocol.Packets
         /// <param name="Left">The left type to compare.</param>
         /// <param name="Right">The right type to compare.</param>
         /// <returns>True, if the types are equal.</returns>
-        public static bool AreEqual(IReadOnlyList<byte> Left, IReadOnlyList<byte> Right)
+        public static bool AreEqual(this IReadOnlyList<byte> Left, IReadOnlyList<byte> Right)
         {
             if (Left.Count != Right.Count)
                 return false;

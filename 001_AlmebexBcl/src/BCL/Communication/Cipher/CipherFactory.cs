@@ -181,7 +181,7 @@ namespace Almebex.Bcl.Communication.Cipher
                 Offset += HmacSha256.KeySize;
 
             if (Authentication == AuthenticationFlag.HmacSha256)
-                return new HmacSha256(Copy(Key, Offset, HmacSha256.KeySize), ArrayFactory);
+                return new HmacSha256(Key.Copy(Offset, HmacSha256.KeySize), ArrayFactory);
 
             throw new NotSupportedException("Feature not supported :(");
         }
@@ -201,7 +201,7 @@ namespace Almebex.Bcl.Communication.Cipher
                 Offset += HmacSha256.KeySize;
 
             if (Authentication == AuthenticationFlag.HmacSha256)
-                return new HmacSha256(Copy(Key, Offset, HmacSha256.KeySize), ArrayFactory);
+                return new HmacSha256(Key.Copy(Offset, HmacSha256.KeySize), ArrayFactory);
 
             throw new NotSupportedException("Feature not supported :(");
         }
@@ -221,7 +221,7 @@ namespace Almebex.Bcl.Communication.Cipher
                 Offset += AesCbc.KeySize;
 
             if (Encryption == EncryptionFlag.Aes256Cbc)
-                return new AesCbc(Copy(Key, Offset, AesCbc.KeySize), ArrayFactory);
+                return new AesCbc(Key.Copy(Offset, AesCbc.KeySize), ArrayFactory);
 
             throw new NotSupportedException("Feature not supported :(");
         }
@@ -241,7 +241,7 @@ namespace Almebex.Bcl.Communication.Cipher
                 Offset += AesCbc.KeySize;
 
             if (Encryption == EncryptionFlag.Aes256Cbc)
-                return new AesCbc(Copy(Key, Offset, AesCbc.KeySize), ArrayFactory);
+                return new AesCbc(Key.Copy(Offset, AesCbc.KeySize), ArrayFactory);
             throw new NotSupportedException("Feature not supported :(");
         }
     }

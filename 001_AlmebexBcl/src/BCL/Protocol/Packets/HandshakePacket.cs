@@ -10,7 +10,7 @@ using Almebex.Bcl.Security.Authentication;
 using Almebex.Bcl.Utility;
 using Almebex.Bcl.Utility.Arrays;
 using Almebex.Bcl.Logging;
-using Almebex.Bcl.Business;
+using System.Diagnostics.CodeAnalysis;
 using Almebex.Bcl.Protocol.Packets.Structure;
 
 namespace Almebex.Bcl.Protocol.Packets
@@ -279,7 +279,7 @@ namespace Almebex.Bcl.Protocol.Packets
                 while (Data[i] != 0)
                 {
                     var Length = Data[i++];
-                    ProtocolVersions.Add(Copy(Data, i, Length));
+                    ProtocolVersions.Add(Data.Copy(i, Length));
                     i += Length;
                 }
 
@@ -290,10 +290,10 @@ namespace Almebex.Bcl.Protocol.Packets
                 while (Data[i] != 0)
                 {
                     var Length = Data[i++];
-                    var Certificate = Copy(Data, i, Length);
+                    var Certificate = Data.Copy(i, Length);
                     i += Certificate.Length;
                     Length = Data[i++];
-                    var Algorithm = Copy(Data, i, Length);
+                    var Algorithm = Data.Copy(i, Length);
                     i += Algorithm.Length;
                     OfferedCertificates.Add((Certificate, Algorithm));
                 }
@@ -327,13 +327,13 @@ namespace Almebex.Bcl.Protocol.Packets
                 var i = 0;
 
                 var Length = Data[i++];
-                var ProtocolVersion = Copy(Data, i, Length);
+                var ProtocolVersion = Data.Copy(i, Length);
                 i += ProtocolVersion.Length;
                 Length = Data[i++];
-                var Certificate = Copy(Data, i, Length);
+                var Certificate = Data.Copy(i, Length);
                 i += Certificate.Length;
                 Length = Data[i++];
-                var Algorithm = Copy(Data, i, Length);
+                var Algorithm = Data.Copy(i, Length);
 
                 return (true, ProtocolVersion, Certificate, Algorithm);
             }
@@ -363,10 +363,10 @@ namespace Almebex.Bcl.Protocol.Packets
                 while (Data[i] != 0)
                 {
                     var Length = Data[i++];
-                    var Certificate = Copy(Data, i, Length);
+                    var Certificate = Data.Copy(i, Length);
                     i += Certificate.Length;
                     Length = Data[i++];
-                    var Algorithm = Copy(Data, i, Length);
+                    var Algorithm = Data.Copy(i, Length);
                     i += Algorithm.Length;
                     OfferedCertificates.Add((Certificate, Algorithm));
                 }
@@ -399,10 +399,10 @@ namespace Almebex.Bcl.Protocol.Packets
                 var i = 0;
 
                 var Length = Data[i++];
-                var Certificate = Copy(Data.ToArray(), i, Length);
+                var Certificate = Data.ToArray().Copy(i, Length);
                 i += Certificate.Length;
                 Length = Data[i++];
-                var Algorithm = Copy(Data.ToArray(), i, Length);
+                var Algorithm = Data.ToArray().Copy(i, Length);
 
                 return (true, Certificate, Algorithm);
             }
@@ -487,7 +487,7 @@ namespace Almebex.Bcl.Protocol.Packets
                 SignatureBlock.AddRange(TempPacket.GetData().ToArray());
             }
 
-            var Signature = Signer.CalculateSignature(Concatenate(ArrayFactory, HandshakeData, SignatureBlock.ToArray()));
+            var Signature = Signer.CalculateSignature(ArrayFactory.Concatenate(HandshakeData, SignatureBlock.ToArray()));
 
             Data.AddRange(GetBytes(checked((ushort)Signature.Count)));
 
@@ -495,7 +495,7 @@ namespace Almebex.Bcl.Protocol.Packets
 
             return CreatePackets(Data.ToArray(), KnownPacketTypes.CertificateExchange, Structure)
                 .Zip(TempPackets, (packet, tempPacket) => {
-                    packet.SetPacketPart(KnownPacketParts.Sequence, Copy(tempPacket.GetPacketPart(KnownPacketParts.Sequence), ArrayFactory));
+                    packet.SetPacketPart(KnownPacketParts.Sequence, tempPacket.GetPacketPart(KnownPacketParts.Sequence).Copy(ArrayFactory));
                     return packet;
                 });
         }
@@ -539,7 +539,7 @@ namespace Almebex.Bcl.Protocol.Packets
                     throw new ArgumentOutOfRangeException(nameof(Packets));
                 }
 
-                var InitializationVector = Copy(Data, i, Length);
+                var InitializationVector = Data.Copy(i, Length);
 
                 i += Length;
 
@@ -561,13 +561,13 @@ namespace Almebex.Bcl.Protocol.Packets
 
                 var SignatureBlock = CreatePackets(Data, KnownPacketTypes.CertificateExchange, OtherStructure)
                     .Zip(Packets, (packet, tempPacket) => {
-                        packet.SetPacketPart(KnownPacketParts.Sequence, Copy(tempPacket.GetPacketPart(KnownPacketParts.Sequence), ArrayFactory));
+                        packet.SetPacketPart(KnownPacketParts.Sequence, tempPacket.GetPacketPart(KnownPacketParts.Sequence).Copy(ArrayFactory));
                         return packet;
                     })
                     .Select(x => Concatenate(x.GetPacketPart(KnownPacketParts.Sequence).ToArray(), x.GetData().ToArray()))
                     .ToArray();
 
-                return (Certificate, InitializationVector, Signature, Concatenate(SignatureBlock));
+                return (Certificate, InitializationVector, Signature, SignatureBlock.Concatenate());
             }
             catch (Exception Exception)
             {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using static Almebex.Bcl.Utility.ArrayUtilities;
 using static Almebex.Bcl.Utility.EndianSafeBitConverter;
-using Almebex.Bcl.Business;
+using System.Diagnostics.CodeAnalysis;
 using Almebex.Bcl.Protocol.Packets.Structure;
 using Almebex.Bcl.Utility.Arrays;
 
@@ -43,7 +43,7 @@ namespace Almebex.Bcl.Protocol.Packets
 
         public virtual bool ParseConfirmation([NotNull]IEnumerable<IRawPacket> Packets)
         {
-            return Compare<byte>(GetBytes("CONFIRM"), AssembleBinaryData(Packets ?? throw new ArgumentNullException(nameof(Packets)), KnownPacketTypes.KeyExchangeConfirmation).ToArray());
+            return GetBytes("CONFIRM").Compare<byte>(AssembleBinaryData(Packets ?? throw new ArgumentNullException(nameof(Packets)), KnownPacketTypes.KeyExchangeConfirmation).ToArray());
         }
     }
 }

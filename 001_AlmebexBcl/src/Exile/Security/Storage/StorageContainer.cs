@@ -172,7 +172,7 @@ namespace Almebex.Bcl.Security.Storage
                 try
                 {
                     encArr = Entry.GetValue();
-                    return encryptor.Decrypt(encArr).ToArray();
+                    return encryptor.Decrypt(encArr.AsIArray()).ToArray();
                 }
                 finally
                 {
@@ -369,7 +369,7 @@ namespace Almebex.Bcl.Security.Storage
                     byte[] value = entry.GetValue();
                     try
                     {
-                        byte[] encrypted = encryptor.Encrypt(value).ToArray();
+                        byte[] encrypted = encryptor.Encrypt(value.AsIArray()).ToArray();
                         entries.Add(new StorageEntry(entry.Key, true, true, encrypted));
                         continue;
                     }

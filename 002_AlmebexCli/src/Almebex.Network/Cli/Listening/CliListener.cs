@@ -218,8 +218,8 @@ namespace Almebex.Cli.Listening
                 {
                     return 0;
                 }
-                if (x == ElementType.Data) return 1;
-                if (y == ElementType.Data) return -1;
+                if (x == ElementType.File) return 1;
+                if (y == ElementType.File) return -1;
                 if (x == ElementType.Stream) return 1;
                 if (y == ElementType.Stream) return -1;
 
@@ -424,7 +424,7 @@ namespace Almebex.Cli.Listening
                 }
                 bool EraseBeginning = true;
                 // if at least one of the files wants to be overwritten, and the local file is bigger, we have to ask what to do
-                if (Description.Elements.Any(x => x.Value.Type == ElementType.Data && File.Exists(System.IO.Path.Combine(Path, x.Value.GetPath())) && (ulong)new FileInfo(System.IO.Path.Combine(Path, x.Value.GetPath())).Length > x.Value.Size))
+                if (Description.Elements.Any(x => x.Value.Type == ElementType.File && File.Exists(System.IO.Path.Combine(Path, x.Value.GetPath())) && (ulong)new FileInfo(System.IO.Path.Combine(Path, x.Value.GetPath())).Length > x.Value.Size))
                 {
                     ConsoleWriter.WriteLine("Some files that already exist are bigger than what is in the transfer.");
                     ConsoleWriter.Write("Do you want to override, or abort? [o / A] ");
@@ -449,7 +449,7 @@ namespace Almebex.Cli.Listening
                         throw new InformationalException("Transfer cancelled.");
                     }
                 }
-                if (Description.Elements.Any(x => x.Value.Type == ElementType.Data && File.Exists(System.IO.Path.Combine(Path, x.Value.GetPath()))))
+                if (Description.Elements.Any(x => x.Value.Type == ElementType.File && File.Exists(System.IO.Path.Combine(Path, x.Value.GetPath()))))
                 {
                     ConsoleWriter.WriteLine("Some files already exist. They might be here from previous transfers.");
                     ConsoleWriter.Write("Do you want to override, continue, or abort? [O / c / a] ");
@@ -475,7 +475,7 @@ namespace Almebex.Cli.Listening
                 {
                     foreach (KeyValuePair<ulong, ITransferElement> pair in Description.Elements) // create all directories
                     {
-                        if (pair.Value.Type == ElementType.Directory && pair.Value.ID != 0)
+                        if (pair.Value.Type == ElementType.Folder && pair.Value.ID != 0)
                         {
                             Directory.CreateDirectory(System.IO.Path.Combine(Path, pair.Value.GetPath()));
                         }
@@ -483,10 +483,10 @@ namespace Almebex.Cli.Listening
                     List<ITransferElement> ContinuedElements = new List<ITransferElement>();
                     foreach (KeyValuePair<ulong, ITransferElement> pair in Description.Elements)
                     {
-                        if (pair.Value.Type != ElementType.Directory)
+                        if (pair.Value.Type != ElementType.Folder)
                         {
                             string FilePath = System.IO.Path.Combine(Path, pair.Value.GetPath());
-                            if (pair.Value.Type == ElementType.Data && !EraseBeginning && File.Exists(FilePath) && new FileInfo(FilePath).Length > 0 && (ulong)new FileInfo(FilePath).Length <= pair.Value.Size)
+                            if (pair.Value.Type == ElementType.File && !EraseBeginning && File.Exists(FilePath) && new FileInfo(FilePath).Length > 0 && (ulong)new FileInfo(FilePath).Length <= pair.Value.Size)
                             {
                                 if ((ulong)new FileInfo(FilePath).Length < pair.Value.Size)
                                 {
@@ -604,7 +604,7 @@ namespace Almebex.Cli.Listening
                     WritedLine += $"├─── ";
                     NextIndentation += $"│    ";
                 }
-                if (element.Type == ElementType.Directory)
+                if (element.Type == ElementType.Folder)
                 {
                     if (!First && element != Elements.First())
                     {
@@ -613,7 +613,7 @@ namespace Almebex.Cli.Listening
                     ConsoleWriter.WriteLine($"{WritedLine}{element.Name}   [Folder]");
                     RecursiveDisplay(element.Children.OrderByDescending(x => x.Type, new ElementComparer()), NextIndentation, false);
                 }
-                else if (element.Type == ElementType.Data)
+                else if (element.Type == ElementType.File)
                 {
                     ConsoleWriter.WriteLine($"{WritedLine}{element.Name}   [Size: {element.Size / 1024} KiB]");
                 }

@@ -110,7 +110,7 @@ namespace Almebex.Bcl.Dataflow.Pipeline.Send
 
 		public void Fault(Exception Exception)
 		{
-			Sender.Fault(Exception);
+			((IDataflowBlock) Sender).Fault(Exception);
 		}
 
 		public void NotifyFault(IPipelineElement Element)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Almebex.Bcl.Exceptions;
 using Almebex.Bcl.Protocol.Packets.Structure;
 using Almebex.Bcl.Utility;
 using Almebex.Bcl.Utility.Arrays;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Almebex.Bcl.Exceptions;
 using Almebex.Bcl.Protocol.Packets.Structure;
 using Almebex.Bcl.Protocol.Transfer;
 using Almebex.Bcl.Utility;

@@ -23,12 +23,12 @@ namespace Almebex.Bcl.Security.Certificate
 		/// <summary>
 		/// Gets the profiles supported by this factory.
 		/// </summary>
-		IEnumerable<(CertificateFlag type, AsymmetricAuthenticationFlag algorithm)> GetAllSupported();
+		IEnumerable<(CertificateFlag Type, AsymmetricAuthenticationFlag Algorithm)> GetAllSupported();
 
 		/// <summary>
 		/// Gets the profiles recommended by this factory.
 		/// </summary>
-		IEnumerable<(CertificateFlag type, AsymmetricAuthenticationFlag algorithm)> GetAllRecommended();
+		IEnumerable<(CertificateFlag Type, AsymmetricAuthenticationFlag Algorithm)> GetAllRecommended();
 
 		/// <summary>
 		/// Generates an certificate.

@@ -1,3 +1,4 @@
+using System;
 using Almebex.Bcl.Protocol.Packets;
 using Almebex.Bcl.Protocol.Packets.Structure;
 using Almebex.Bcl.Security.Symmetric;
@@ -7,6 +8,12 @@ namespace Almebex.Bcl.Dataflow.Pipeline.Receive
 	public partial class Decryptor : TransformingElement<IRawPacket, IRawPacket>
 	{
 		protected IDecryptor Decrypt { get; }
+
+		public Decryptor(PipelineSettings Settings, IDecryptor Decrypt)
+			: base(Settings, Decrypt.IsParalleliseable ? Settings.Parallelism : 1)
+		{
+			this.Decrypt = Decrypt ?? throw new ArgumentNullException(nameof(Decrypt));
+		}
 
 		protected override IRawPacket Transform(IRawPacket Item)
 		{

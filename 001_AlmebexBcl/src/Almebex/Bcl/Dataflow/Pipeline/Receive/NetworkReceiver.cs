@@ -145,6 +145,6 @@ namespace Almebex.Bcl.Dataflow.Pipeline.Receive
 			}
 		}
 
-		public void Fault(Exception Exception) => Queue.Fault(Exception);
+		public void Fault(Exception Exception) => ((IDataflowBlock) Queue).Fault(Exception);
 	}
 }

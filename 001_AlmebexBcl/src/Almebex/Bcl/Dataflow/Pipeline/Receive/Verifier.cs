@@ -1,3 +1,4 @@
+using System;
 using Almebex.Bcl.Protocol.Packets;
 using Almebex.Bcl.Protocol.Packets.Structure;
 using Almebex.Bcl.Security.Authentication;
@@ -7,6 +8,12 @@ namespace Almebex.Bcl.Dataflow.Pipeline.Receive
 	public partial class Verifier : TransformingElement<IRawPacket, IRawPacket>
 	{
 		protected IMessageVerifier MessageVerifier { get; }
+
+		public Verifier(PipelineSettings Settings, IMessageVerifier MessageVerifier)
+			: base(Settings, MessageVerifier.IsParalleliseable ? Settings.Parallelism : 1)
+		{
+			this.MessageVerifier = MessageVerifier ?? throw new ArgumentNullException(nameof(MessageVerifier));
+		}
 
 		protected override IRawPacket Transform(IRawPacket Item)
 		{

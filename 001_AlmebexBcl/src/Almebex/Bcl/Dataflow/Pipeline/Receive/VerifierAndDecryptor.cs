@@ -9,13 +9,13 @@ namespace Almebex.Bcl.Dataflow.Pipeline.Receive
 	public class VerifierAndDecryptor : CombinedElement<IRawPacket>
 	{
 		public VerifierAndDecryptor(PipelineSettings Settings, IMessageVerifier Verifier, IDecryptor Decryptor) :
-			base(Settings,
+			base(Settings, new IPipelineConsumerProducer<IRawPacket, IRawPacket>[] {
 				new Verifier(Settings, Verifier),
-				new Decryptor(Settings, Decryptor))
+				new Decryptor(Settings, Decryptor) })
 		{ }
 
 		protected VerifierAndDecryptor(PipelineSettings Settings, Verifier Verifier, Decryptor Decryptor) :
-			base(Settings, Verifier, Decryptor)
+			base(Settings, new IPipelineConsumerProducer<IRawPacket, IRawPacket>[] { Verifier, Decryptor })
 		{ }
 
 		protected override IPipelineConsumerProducer<IRawPacket, IRawPacket> RecreateProducerConsumer()

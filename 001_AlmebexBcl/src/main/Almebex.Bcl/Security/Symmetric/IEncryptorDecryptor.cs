@@ -1,0 +1,6 @@
+namespace Almebex.Bcl.Security.Symmetric
+{
+	public interface IEncryptorDecryptor : IEncryptor, IDecryptor
+	{
+	}
+}

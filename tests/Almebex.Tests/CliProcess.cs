@@ -1,0 +1,124 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+
+namespace Almebex.Tests
+{
+    /// <summary>
+    /// Runs the CLI as a user does, from an application directory of its own, with its console redirected.
+    /// </summary>
+    public sealed class CliProcess : IDisposable
+    {
+        private static readonly string[] ProgramFiles =
+        {
+            "Almebex.Cli.dll", "Almebex.Cli.runtimeconfig.json", "Almebex.Cli.deps.json",
+            "ProjectAlmebex.dll", "BouncyCastle.Cryptography.dll", "Open.Nat.dll", "libargon2_64.so"
+        };
+
+        private readonly Process Process;
+        private readonly StringBuilder Output = new StringBuilder();
+
+        public string AppDir { get; }
+
+        public string Text
+        {
+            get { lock (Output) return Output.ToString(); }
+        }
+
+        /// <summary>
+        /// Creates a new application directory holding the program.
+        /// </summary>
+        public static string NewAppDir()
+        {
+            string Dir = Path.Combine(Path.GetTempPath(), "almebex-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Dir);
+            foreach (string File in ProgramFiles)
+            {
+                string Source = Path.Combine(AppContext.BaseDirectory, File);
+                if (System.IO.File.Exists(Source))
+                    System.IO.File.Copy(Source, Path.Combine(Dir, File));
+            }
+            return Dir;
+        }
+
+        public CliProcess(string AppDir, params string[] Arguments)
+        {
+            this.AppDir = AppDir;
+            var Info = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = AppDir,
+                UseShellExecute = false
+            };
+            Info.ArgumentList.Add(Path.Combine(AppDir, "Almebex.Cli.dll"));
+            foreach (string Argument in Arguments)
+                Info.ArgumentList.Add(Argument);
+
+            Process = new Process { StartInfo = Info };
+            Process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (Output) Output.AppendLine(e.Data); };
+            Process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (Output) Output.AppendLine(e.Data); };
+            Process.Start();
+            Process.BeginOutputReadLine();
+            Process.BeginErrorReadLine();
+        }
+
+        /// <summary>
+        /// Runs the program to its end and returns all it printed.
+        /// </summary>
+        public static string Run(string AppDir, string Input, params string[] Arguments)
+        {
+            using var Cli = new CliProcess(AppDir, Arguments);
+            if (Input != null)
+                Cli.Process.StandardInput.Write(Input);
+            Cli.Process.StandardInput.Close();
+            Cli.WaitForExit(120_000);
+            return Cli.Text;
+        }
+
+        public void WriteLine(string Line)
+        {
+            Process.StandardInput.WriteLine(Line);
+            Process.StandardInput.Flush();
+        }
+
+        /// <summary>
+        /// Waits until the output holds the text the given number of times.
+        /// </summary>
+        public void WaitFor(string Expected, int Occurrences = 1, int Timeout = 120_000)
+        {
+            var Watch = Stopwatch.StartNew();
+            while (Count(Text, Expected) < Occurrences)
+            {
+                if (Watch.ElapsedMilliseconds > Timeout || Process.HasExited && Count(Text, Expected) < Occurrences && Watch.ElapsedMilliseconds > 1000 + Timeout / 100)
+                    throw new TimeoutException("\"" + Expected + "\" did not appear. Output:" + Environment.NewLine + Text);
+                Thread.Sleep(50);
+            }
+        }
+
+        public void WaitForExit(int Timeout = 120_000)
+        {
+            if (!Process.WaitForExit(Timeout))
+                throw new TimeoutException("The program did not end. Output:" + Environment.NewLine + Text);
+            Process.WaitForExit();
+        }
+
+        private static int Count(string Text, string Part)
+        {
+            int Found = 0;
+            for (int i = Text.IndexOf(Part, StringComparison.Ordinal); i >= 0; i = Text.IndexOf(Part, i + Part.Length, StringComparison.Ordinal))
+                Found++;
+            return Found;
+        }
+
+        public void Dispose()
+        {
+            if (!Process.HasExited)
+                Process.Kill(true);
+            Process.Dispose();
+        }
+    }
+}
