@@ -45,6 +45,7 @@ namespace Almebex.Cli
             (uint Year, byte Month, byte Day) = (Convert.ToUInt32(DateTime.Now.Year + 1), (byte)DateTime.Now.Month, (byte)DateTime.Now.Day);
             List<string> DerivationParamsList = new List<string>();
             FeatureFlags.AsymmetricAuthenticationFlag Cert = FeatureFlags.AsymmetricAuthenticationFlag.EcDsaSha256P521;
+            bool Auto = false;
 
 
             // Parse parameters
@@ -75,12 +76,17 @@ namespace Almebex.Cli
                             break;
 
                         case "-d":
-                        case "--deriver":
+                        case "--derive":
                             DerivationParamsList.Add(Arguments[i = i + 1]);
                             DerivationParamsList.Add(Arguments[i = i + 1]);
                             DerivationParamsList.Add(Arguments[i = i + 1]);
                             DerivationParamsList.Add(Arguments[i = i + 1]);
                             DerivationParamsList.Add(Arguments[i = i + 1]);
+                            break;
+
+                        case "-a":
+                        case "--auto":
+                            Auto = true;
                             break;
 
                         default:
@@ -99,6 +105,15 @@ namespace Almebex.Cli
                 }
             }
 
+
+            if (Auto)
+            {
+                // Half of the available memory (within Argon2Parameters' limit), one lane per core, and the time cost scaled so that the work stays near the default's.
+                uint AutoMemoryCost = (uint)Math.Min(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 2 / 1024, 2_097_152);
+                uint AutoParallelism = (uint)Environment.ProcessorCount;
+                uint AutoTimeCost = Math.Max(1, (uint)(Argon2Deriver.DefaultTimeCost * ((double)Argon2Deriver.DefaultMemoryCost / AutoMemoryCost) * ((double)AutoParallelism / Argon2Deriver.DefaultParallelism)));
+                DerivationParamsList = new List<string> { AutoTimeCost.ToString(), AutoMemoryCost.ToString(), AutoParallelism.ToString(), "128", Argon2Deriver.DefaultType.ToString() };
+            }
 
             Console.WriteLine("Generating certificate... This can take a while.");
 

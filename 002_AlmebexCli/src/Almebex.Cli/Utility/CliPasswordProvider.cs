@@ -24,9 +24,8 @@ namespace Almebex.Cli.Utility
                 {
                     CliLogger.Log("An error occured during password input, probably caused by an incorrect password.", Exception);
                     ConsoleWriter.Write("The password provided was probably incorrect. Try again? [Y / n] ");
-                    ConsoleReader.RequestInput();
 
-                    if (string.Equals(ConsoleReader.GetNextLine(CancellationToken.None), "N", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(Console.ReadLine(), "N", StringComparison.OrdinalIgnoreCase))
                     {
                         CliLogger.Log("The user aborted the password input.");
                         throw;
@@ -38,9 +37,8 @@ namespace Almebex.Cli.Utility
                 {
                     CliLogger.Log("An error occured during password input, probably caused by an incorrect password.", Exception);
                     ConsoleWriter.Write("The password provided was probably incorrect. Try again? [Y / n] ");
-                    ConsoleReader.RequestInput();
 
-                    if (string.Equals(ConsoleReader.GetNextLine(CancellationToken.None), "N", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(Console.ReadLine(), "N", StringComparison.OrdinalIgnoreCase))
                     {
                         CliLogger.Log("The user aborted the password input.");
                         throw;
@@ -52,9 +50,8 @@ namespace Almebex.Cli.Utility
                 {
                     CliLogger.Log("An error occured during password input.", Exception);
                     ConsoleWriter.Write("An error occured during password processing. Try again? [y / N] ");
-                    ConsoleReader.RequestInput();
 
-                    if (string.Equals(ConsoleReader.GetNextLine(CancellationToken.None), "Y", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(Console.ReadLine(), "Y", StringComparison.OrdinalIgnoreCase))
                         CliLogger.Log("The user re-tried the password input.");
                     else
                     {

@@ -103,8 +103,8 @@ namespace Almebex.Bcl.Security.Symmetric {
 					IArray OutputArray = ArrayFactory.CreateNew(Input.Count);
 					using (MemoryStream InputStream = new MemoryStream(Input.GetUnderlyingArray(), 0, Input.Count)) {
 						using (CryptoStream Stream = new CryptoStream(InputStream, Transform, CryptoStreamMode.Read)) {
-							Stream.Read(IvSink, 0, IvSink.Length);
-							int Read = Stream.Read(OutputArray.GetUnderlyingArray(), 0, OutputArray.Count);
+							Stream.ReadExactly(IvSink, 0, IvSink.Length);
+							int Read = Stream.ReadAtLeast(OutputArray.GetUnderlyingArray().AsSpan(0, OutputArray.Count), OutputArray.Count, false);
 							OutputArray.Resize(Read);
 						}
 					}

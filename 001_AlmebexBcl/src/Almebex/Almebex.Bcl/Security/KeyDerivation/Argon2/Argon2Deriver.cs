@@ -16,73 +16,73 @@ namespace Almebex.Bcl.Security.KeyDerivation.Argon2
         [DllImport(DLLName32, EntryPoint = "argon2i_hash_raw", CallingConvention = CallingConvention.Cdecl)]
         private static extern int Argon2i32
         (
-            uint TimeCost, uint MemoryCost, uint Parallelism, byte[] Password, int PasswordLength, byte[] Salt, int SaltLength, byte[] Output, int OutputLength
+            uint TimeCost, uint MemoryCost, uint Parallelism, byte[] Password, nuint PasswordLength, byte[] Salt, nuint SaltLength, byte[] Output, nuint OutputLength
         ); 
 
         [DllImport(DLLName32, EntryPoint = "argon2d_hash_raw", CallingConvention = CallingConvention.Cdecl)]
         private static extern int Argon2d32
         (
-            uint TimeCost, uint MemoryCost, uint Parallelism, byte[] Password, int PasswordLength, byte[] Salt, int SaltLength, byte[] Output, int OutputLength
+            uint TimeCost, uint MemoryCost, uint Parallelism, byte[] Password, nuint PasswordLength, byte[] Salt, nuint SaltLength, byte[] Output, nuint OutputLength
         );
 
         [DllImport(DLLName32, EntryPoint = "argon2id_hash_raw", CallingConvention = CallingConvention.Cdecl)]
         private static extern int Argon2id32
         (
-            uint TimeCost, uint MemoryCost, uint Parallelism, byte[] Password, int PasswordLength, byte[] Salt, int SaltLength, byte[] Output, int OutputLength
+            uint TimeCost, uint MemoryCost, uint Parallelism, byte[] Password, nuint PasswordLength, byte[] Salt, nuint SaltLength, byte[] Output, nuint OutputLength
         );
 
         [DllImport(DLLName64, EntryPoint = "argon2i_hash_raw", CallingConvention = CallingConvention.Cdecl)]
         private static extern int Argon2i64
         (
-            uint TimeCost, uint MemoryCost, uint Parallelism, byte[] Password, int PasswordLength, byte[] Salt, int SaltLength, byte[] Output, int OutputLength
+            uint TimeCost, uint MemoryCost, uint Parallelism, byte[] Password, nuint PasswordLength, byte[] Salt, nuint SaltLength, byte[] Output, nuint OutputLength
         );
 
         [DllImport(DLLName64, EntryPoint = "argon2d_hash_raw", CallingConvention = CallingConvention.Cdecl)]
         private static extern int Argon2d64
         (
-            uint TimeCost, uint MemoryCost, uint Parallelism, byte[] Password, int PasswordLength, byte[] Salt, int SaltLength, byte[] Output, int OutputLength
+            uint TimeCost, uint MemoryCost, uint Parallelism, byte[] Password, nuint PasswordLength, byte[] Salt, nuint SaltLength, byte[] Output, nuint OutputLength
         );
 
         [DllImport(DLLName64, EntryPoint = "argon2id_hash_raw", CallingConvention = CallingConvention.Cdecl)]
         private static extern int Argon2id64
         (
-            uint TimeCost, uint MemoryCost, uint Parallelism, byte[] Password, int PasswordLength, byte[] Salt, int SaltLength, byte[] Output, int OutputLength
+            uint TimeCost, uint MemoryCost, uint Parallelism, byte[] Password, nuint PasswordLength, byte[] Salt, nuint SaltLength, byte[] Output, nuint OutputLength
         );
 
         [DllImport(DLLName32, EntryPoint = "argon2i_hash_raw", CallingConvention = CallingConvention.Cdecl)]
         private static extern int Argon2i32
         (
-            uint TimeCost, uint MemoryCost, uint Parallelism, IntPtr Password, int PasswordLength, byte[] Salt, int SaltLength, byte[] Output, int OutputLength
+            uint TimeCost, uint MemoryCost, uint Parallelism, IntPtr Password, nuint PasswordLength, byte[] Salt, nuint SaltLength, byte[] Output, nuint OutputLength
         );
 
         [DllImport(DLLName32, EntryPoint = "argon2d_hash_raw", CallingConvention = CallingConvention.Cdecl)]
         private static extern int Argon2d32
         (
-            uint TimeCost, uint MemoryCost, uint Parallelism, IntPtr Password, int PasswordLength, byte[] Salt, int SaltLength, byte[] Output, int OutputLength
+            uint TimeCost, uint MemoryCost, uint Parallelism, IntPtr Password, nuint PasswordLength, byte[] Salt, nuint SaltLength, byte[] Output, nuint OutputLength
         );
 
         [DllImport(DLLName32, EntryPoint = "argon2id_hash_raw", CallingConvention = CallingConvention.Cdecl)]
         private static extern int Argon2id32
         (
-            uint TimeCost, uint MemoryCost, uint Parallelism, IntPtr Password, int PasswordLength, byte[] Salt, int SaltLength, byte[] Output, int OutputLength
+            uint TimeCost, uint MemoryCost, uint Parallelism, IntPtr Password, nuint PasswordLength, byte[] Salt, nuint SaltLength, byte[] Output, nuint OutputLength
         );
 
         [DllImport(DLLName64, EntryPoint = "argon2i_hash_raw", CallingConvention = CallingConvention.Cdecl)]
         private static extern int Argon2i64
         (
-            uint TimeCost, uint MemoryCost, uint Parallelism, IntPtr Password, int PasswordLength, byte[] Salt, int SaltLength, byte[] Output, int OutputLength
+            uint TimeCost, uint MemoryCost, uint Parallelism, IntPtr Password, nuint PasswordLength, byte[] Salt, nuint SaltLength, byte[] Output, nuint OutputLength
         );
 
         [DllImport(DLLName64, EntryPoint = "argon2d_hash_raw", CallingConvention = CallingConvention.Cdecl)]
         private static extern int Argon2d64
         (
-            uint TimeCost, uint MemoryCost, uint Parallelism, IntPtr Password, int PasswordLength, byte[] Salt, int SaltLength, byte[] Output, int OutputLength
+            uint TimeCost, uint MemoryCost, uint Parallelism, IntPtr Password, nuint PasswordLength, byte[] Salt, nuint SaltLength, byte[] Output, nuint OutputLength
         );
 
         [DllImport(DLLName64, EntryPoint = "argon2id_hash_raw", CallingConvention = CallingConvention.Cdecl)]
         private static extern int Argon2id64
         (
-            uint TimeCost, uint MemoryCost, uint Parallelism, IntPtr Password, int PasswordLength, byte[] Salt, int SaltLength, byte[] Output, int OutputLength
+            uint TimeCost, uint MemoryCost, uint Parallelism, IntPtr Password, nuint PasswordLength, byte[] Salt, nuint SaltLength, byte[] Output, nuint OutputLength
         );
 
         /// <summary>
@@ -225,13 +225,13 @@ namespace Almebex.Bcl.Security.KeyDerivation.Argon2
                 switch (Parameters.Type)
                 {
                     case Argon2Type.i:
-                        return (Argon2Result)Argon2i64(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password, Password.Length, Salt, Salt.Length, Output, Output.Length);
+                        return (Argon2Result)Argon2i64(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password, (nuint)Password.Length, Salt, (nuint)Salt.Length, Output, (nuint)Output.Length);
 
                     case Argon2Type.d:
-                        return (Argon2Result)Argon2d64(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password, Password.Length, Salt, Salt.Length, Output, Output.Length);
+                        return (Argon2Result)Argon2d64(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password, (nuint)Password.Length, Salt, (nuint)Salt.Length, Output, (nuint)Output.Length);
 
                     default:
-                        return (Argon2Result)Argon2id64(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password, Password.Length, Salt, Salt.Length, Output, Output.Length);
+                        return (Argon2Result)Argon2id64(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password, (nuint)Password.Length, Salt, (nuint)Salt.Length, Output, (nuint)Output.Length);
                 }
             }
             else
@@ -239,13 +239,13 @@ namespace Almebex.Bcl.Security.KeyDerivation.Argon2
                 switch (Parameters.Type)
                 {
                     case Argon2Type.i:
-                        return (Argon2Result)Argon2i32(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password, Password.Length, Salt, Salt.Length, Output, Output.Length);
+                        return (Argon2Result)Argon2i32(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password, (nuint)Password.Length, Salt, (nuint)Salt.Length, Output, (nuint)Output.Length);
 
                     case Argon2Type.d:
-                        return (Argon2Result)Argon2d32(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password, Password.Length, Salt, Salt.Length, Output, Output.Length);
+                        return (Argon2Result)Argon2d32(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password, (nuint)Password.Length, Salt, (nuint)Salt.Length, Output, (nuint)Output.Length);
 
                     default:
-                        return (Argon2Result)Argon2id32(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password, Password.Length, Salt, Salt.Length, Output, Output.Length);
+                        return (Argon2Result)Argon2id32(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password, (nuint)Password.Length, Salt, (nuint)Salt.Length, Output, (nuint)Output.Length);
                 }
             }
         }
@@ -264,13 +264,13 @@ namespace Almebex.Bcl.Security.KeyDerivation.Argon2
                 switch (Parameters.Type)
                 {
                     case Argon2Type.i:
-                        return (Argon2Result)Argon2i64(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password.UnmanagedPointer, Password.Count, Salt, Salt.Length, Output, Output.Length);
+                        return (Argon2Result)Argon2i64(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password.UnmanagedPointer, (nuint)Password.Count, Salt, (nuint)Salt.Length, Output, (nuint)Output.Length);
 
                     case Argon2Type.d:
-                        return (Argon2Result)Argon2d64(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password.UnmanagedPointer, Password.Count, Salt, Salt.Length, Output, Output.Length);
+                        return (Argon2Result)Argon2d64(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password.UnmanagedPointer, (nuint)Password.Count, Salt, (nuint)Salt.Length, Output, (nuint)Output.Length);
 
                     default:
-                        return (Argon2Result)Argon2id64(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password.UnmanagedPointer, Password.Count, Salt, Salt.Length, Output, Output.Length);
+                        return (Argon2Result)Argon2id64(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password.UnmanagedPointer, (nuint)Password.Count, Salt, (nuint)Salt.Length, Output, (nuint)Output.Length);
                 }
             }
             else
@@ -278,13 +278,13 @@ namespace Almebex.Bcl.Security.KeyDerivation.Argon2
                 switch (Parameters.Type)
                 {
                     case Argon2Type.i:
-                        return (Argon2Result)Argon2i32(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password.UnmanagedPointer, Password.Count, Salt, Salt.Length, Output, Output.Length);
+                        return (Argon2Result)Argon2i32(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password.UnmanagedPointer, (nuint)Password.Count, Salt, (nuint)Salt.Length, Output, (nuint)Output.Length);
 
                     case Argon2Type.d:
-                        return (Argon2Result)Argon2d32(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password.UnmanagedPointer, Password.Count, Salt, Salt.Length, Output, Output.Length);
+                        return (Argon2Result)Argon2d32(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password.UnmanagedPointer, (nuint)Password.Count, Salt, (nuint)Salt.Length, Output, (nuint)Output.Length);
                     
                     default:
-                        return (Argon2Result)Argon2id32(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password.UnmanagedPointer, Password.Count, Salt, Salt.Length, Output, Output.Length);
+                        return (Argon2Result)Argon2id32(Parameters.TimeCost, Parameters.MemoryCost, Parameters.Parallelism, Password.UnmanagedPointer, (nuint)Password.Count, Salt, (nuint)Salt.Length, Output, (nuint)Output.Length);
                 }
             }
         }
