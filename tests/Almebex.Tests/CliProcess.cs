@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Almebex.Tests
 {
@@ -59,11 +60,24 @@ namespace Almebex.Tests
                 Info.ArgumentList.Add(Argument);
 
             Process = new Process { StartInfo = Info };
-            Process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (Output) Output.AppendLine(e.Data); };
-            Process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (Output) Output.AppendLine(e.Data); };
             Process.Start();
-            Process.BeginOutputReadLine();
-            Process.BeginErrorReadLine();
+            Readers = new[] { Collect(Process.StandardOutput), Collect(Process.StandardError) };
+        }
+
+        private readonly Task[] Readers;
+
+        /// <summary>
+        /// Collects what the program prints as it comes, prompts without a line end included.
+        /// </summary>
+        private Task Collect(StreamReader Reader)
+        {
+            return Task.Run(() =>
+            {
+                var Buffer = new char[4096];
+                int Read;
+                while ((Read = Reader.Read(Buffer, 0, Buffer.Length)) > 0)
+                    lock (Output) Output.Append(Buffer, 0, Read);
+            });
         }
 
         /// <summary>
@@ -88,13 +102,13 @@ namespace Almebex.Tests
         /// <summary>
         /// Waits until the output holds the text the given number of times.
         /// </summary>
-        public void WaitFor(string Expected, int Occurrences = 1, int Timeout = 120_000)
+        public void WaitFor(string Expected, int Occurrences = 1, int Timeout = 60_000)
         {
             var Watch = Stopwatch.StartNew();
             while (Count(Text, Expected) < Occurrences)
             {
                 if (Watch.ElapsedMilliseconds > Timeout || Process.HasExited && Count(Text, Expected) < Occurrences && Watch.ElapsedMilliseconds > 1000 + Timeout / 100)
-                    throw new TimeoutException("\"" + Expected + "\" did not appear. Output:" + Environment.NewLine + Text);
+                    throw new TimeoutException("\"" + Expected + "\" did not appear. Output of " + string.Join(" ", Process.StartInfo.ArgumentList) + ":" + Environment.NewLine + Text);
                 Thread.Sleep(50);
             }
         }
@@ -103,7 +117,7 @@ namespace Almebex.Tests
         {
             if (!Process.WaitForExit(Timeout))
                 throw new TimeoutException("The program did not end. Output:" + Environment.NewLine + Text);
-            Process.WaitForExit();
+            Task.WaitAll(Readers, 5000);
         }
 
         private static int Count(string Text, string Part)

@@ -425,7 +425,7 @@ namespace Almebex.Bcl.Dataflow
             }
             Receiver.LinkTo(DeSerialiser);
             DeSerialiser.NotifyFault(Receiver);
-            Serialiser.LinkTo(Sender);
+            Serialiser.LinkTo(Sender, false);
             Sender.NotifyFault(Serialiser);
             Serialiser.Faulted += (object _, Exception exception) =>
             {

@@ -24,7 +24,7 @@ namespace Almebex.Bcl.Communication.KeyExchange
     public class KeyExchangeHandler
     {
         public static List<KeyExchangeFlag> SupportedKeyExchanges { get { return new List<KeyExchangeFlag> { KeyExchangeFlag.EcDhEP521, KeyExchangeFlag.EcDhEP521Pw, KeyExchangeFlag.DhE4096, KeyExchangeFlag.DhE4096Pw, KeyExchangeFlag.DhE512, KeyExchangeFlag.None }; } }
-        public static List<KeyExchangeFlag> RecommendedKeyExchanges { get { return new List<KeyExchangeFlag> { KeyExchangeFlag.EcDhEP521 }; } }
+        public static List<KeyExchangeFlag> RecommendedKeyExchanges { get { return new List<KeyExchangeFlag> { KeyExchangeFlag.EcDhEP521, KeyExchangeFlag.EcDhEP521Pw }; } }
 
         public static bool IsParametersValidForExchange(IKeyExchangeParameters Parameters, KeyExchangeFlag Exchange)
         {
@@ -292,7 +292,7 @@ namespace Almebex.Bcl.Communication.KeyExchange
 
         protected virtual async Task<byte[]> ProcessPassword(byte[] Salt)
         {
-            if (Exchange == KeyExchangeFlag.DhE4096Pw)
+            if (Exchange.IsPasswordNeeded)
             {
                 var Password = await PasswordProvider.GetPasswordAsync(Settings.Token).ConfigureAwait(false);
                 using (var Rfc = new Rfc2898DeriveBytes(Password, Salt, 13333))

@@ -99,7 +99,8 @@ namespace Almebex.Bcl.Communication.Transfer
       {
         if (ele.Value.Type != Protocol.ElementType.Folder)
         {
-          ElementCount++;
+          if (ele.Value.Size != ele.Value.CompletedSize) // the sender skips empty and completed elements
+            ElementCount++;
           TotalSize += ele.Value.Size;
         }
       }

@@ -314,8 +314,16 @@ namespace Almebex.Bcl.Communication.Utility
     /// </summary>
     protected override void Abort()
     {
-      string from = Connection.RemoteEndPoint.ToString();
-      string to = Connection.LocalEndPoint.ToString();
+      string from, to;
+      try
+      {
+        from = Connection.RemoteEndPoint?.ToString();
+        to = Connection.LocalEndPoint?.ToString();
+      }
+      catch (SocketException) // the other side already closed the connection
+      {
+        from = to = "(disconnected)";
+      }
       Connection.Close();
       if (Logging.Logger.IsInformationLoggingEnabled)
         Logging.Logger.Log(

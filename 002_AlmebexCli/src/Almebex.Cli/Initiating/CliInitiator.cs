@@ -240,7 +240,7 @@ namespace Almebex.Cli.Initiating
                 Settings.CommonSettings.Parameters);
             if (KeHandler.IsPasswordAcquirerNeeded)
             {
-                KeHandler.InitialisePasswordAcquirer(new CliPasswordProvider());
+                KeHandler.InitialisePasswordAcquirer(new CliPasswordProvider(true));
             }
             return KeHandler.InitiateKeyExchangeAsync(Context).Result;
         }

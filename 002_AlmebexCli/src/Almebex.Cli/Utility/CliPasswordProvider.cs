@@ -10,6 +10,18 @@ namespace Almebex.Cli.Utility
 {
     internal class CliPasswordProvider : IPasswordProvider
     {
+        private bool IsInputQueued { get; }
+
+        public CliPasswordProvider() : this(false)
+        {
+        }
+
+        /// <param name="IsInputQueued">Whether the password is read through ConsoleReader's queue, as inside CommonMethods.RunCancellableMethod.</param>
+        public CliPasswordProvider(bool IsInputQueued)
+        {
+            this.IsInputQueued = IsInputQueued;
+        }
+
         public static void TryRepeatedly(Action Action)
         {
             bool Repeat = true;
@@ -72,11 +84,11 @@ namespace Almebex.Cli.Utility
             do
             {
                 ConsoleWriter.Write("Please enter your password: ");
-                P1 = ConsoleReader.GetPassword();
+                P1 = ReadPassword(Cancel);
                 ConsoleWriter.WriteLine();
 
                 ConsoleWriter.Write("Enter the password again: ");
-                byte[] P2 = ConsoleReader.GetPassword();
+                byte[] P2 = ReadPassword(Cancel);
                 ConsoleWriter.WriteLine();
 
                 Matched = ArrayUtilities.Compare(P1, P2);
@@ -95,6 +107,15 @@ namespace Almebex.Cli.Utility
 
 
             return Task.FromResult(P1);
+        }
+
+        private byte[] ReadPassword(CancellationToken Cancel)
+        {
+            if (!IsInputQueued)
+                return ConsoleReader.GetPassword();
+
+            ConsoleReader.RequestPasswordInput();
+            return ConsoleReader.GetNextPassword(Cancel);
         }
     }
 }

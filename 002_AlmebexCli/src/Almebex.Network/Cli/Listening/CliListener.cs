@@ -363,7 +363,7 @@ namespace Almebex.Cli.Listening
             KeyExchangeHandler exchange = new KeyExchangeHandler(KeyNegotiationResult.KeyExchange, KeyNegotiationResult.Cipher, PipelineSettings, new CipherFactory(new PooledArrayFactory(ArrayPool<byte>.Shared)), new PooledArrayFactory(ArrayPool<byte>.Shared), Settings.CommonSettings.Parameters);
             if (exchange.IsPasswordAcquirerNeeded)
             {
-                exchange.InitialisePasswordAcquirer(new CliPasswordProvider());
+                exchange.InitialisePasswordAcquirer(new CliPasswordProvider(true));
             }
 
             return exchange.ListenForKeyExchangeAsync(Context).Result;
