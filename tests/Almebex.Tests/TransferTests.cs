@@ -12,7 +12,7 @@ namespace Almebex.Tests
     /// </summary>
     public class TransferTests
     {
-        private static int FreePort()
+        internal static int FreePort()
         {
             var Probe = new TcpListener(IPAddress.Loopback, 0);
             Probe.Start();
@@ -21,29 +21,35 @@ namespace Almebex.Tests
             return Port;
         }
 
-        private static string NewFolder()
+        internal static string NewFolder()
         {
             string Dir = Path.Combine(Path.GetTempPath(), "almebex-data-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Dir);
             return Dir;
         }
 
-        private static byte[] RandomBytes(int Count)
+        internal static byte[] RandomBytes(int Count)
         {
             var Data = new byte[Count];
             new Random(Count).NextBytes(Data);
             return Data;
         }
 
-        private sealed class Peers : IDisposable
+        internal sealed class Peers : IDisposable
         {
             public readonly CliProcess Listener;
             public readonly int Port = FreePort();
             private readonly string InitiatorDir = CertificateTests.GenerateCertificate("Alice", "alice");
 
-            public Peers(params string[] ListenerOptions)
+            /// <param name="ParametersFile">A DiffieHellmannParameters.xml that both application directories get.</param>
+            public Peers(string ParametersFile = null, params string[] ListenerOptions)
             {
                 string ListenerDir = CertificateTests.GenerateCertificate("Bob", "bob");
+                if (ParametersFile != null)
+                {
+                    File.Copy(ParametersFile, Path.Combine(ListenerDir, "DiffieHellmannParameters.xml"));
+                    File.Copy(ParametersFile, Path.Combine(InitiatorDir, "DiffieHellmannParameters.xml"));
+                }
                 Listener = new CliProcess(ListenerDir, new[] { "listen", "-i", "127.0.0.1", "-p", Port.ToString() }.Concat(ListenerOptions).ToArray());
                 Listener.WriteLine("bob");
                 Listener.WriteLine("bob");

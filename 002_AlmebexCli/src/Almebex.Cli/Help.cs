@@ -58,6 +58,7 @@ namespace Almebex.Cli
                 " -r, --RECOMMENDED             Displays the recommended / default cryptograhic algorithms and features",
                 " -s, --SUPPORTED               Displays the supported cryptographic algorithms and features",
                 "     --SHOWPATH                Shows the path to the working directory and the application directory",
+                "     --GENERATE-PARAMETERS [strength]  Generates DiffieHellmannParameters.xml in the application directory (4096 by default, 512 for EX-TEST-DHE512)",
                 "",
                 "",
                 "GENERATE-CERTIFICATE <Name> [-e <Expiry year> <Expiry Month> <Expiry Day>] [-p] [-t] [-a] [-d <Parameters>]",

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Xml.Linq;
+using Almebex.Bcl.Security.Utility;
 using Almebex.Cli.Common;
 using Almebex.Cli.Initiating;
 using Almebex.Cli.Listening;
@@ -118,6 +120,25 @@ namespace Almebex.Cli
                     catch (Exception Exception)
                     {
                         CliLogger.Log("An exception happened during the parsing of arguments", Exception);
+                        ConsoleWriter.WriteLine("Invalid arguments. (" + Exception.Message + ")");
+                        ConsoleWriter.WriteLine();
+                    }
+
+                    break;
+
+                case "--generate-parameters":
+                    try
+                    {
+                        // 4096 bits for the DHE 4096 exchanges, 512 for EX-TEST-DHE512; the certainty DhExchangeListener requires of them.
+                        int Strength = Args.Length > 1 ? int.Parse(Args[1]) : 4096;
+                        string ParametersPath = Path.Combine(AppDir, "DiffieHellmannParameters.xml");
+                        ConsoleWriter.WriteLine("Generating Diffie-Hellmann parameters... This can take a while.");
+                        new XDocument(new DiffieHellmannKeyGenerator().GenerateDhParameter(Strength, Strength == 512 ? 1 : 128).GetXml()).Save(ParametersPath);
+                        ConsoleWriter.WriteLine($"Parameters saved at \"{ParametersPath}\"");
+                    }
+                    catch (Exception Exception)
+                    {
+                        CliLogger.Log("An exception happened during the generation of parameters", Exception);
                         ConsoleWriter.WriteLine("Invalid arguments. (" + Exception.Message + ")");
                         ConsoleWriter.WriteLine();
                     }

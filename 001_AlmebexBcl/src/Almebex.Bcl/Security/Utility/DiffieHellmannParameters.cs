@@ -175,7 +175,7 @@ namespace Almebex.Bcl.Security.Utility
         public bool Equals(IDiffieHellmannParameters Other)
         {
             //Cheapest checks go first
-            if(Other.Certainty != Certainty)
+            if(Other == null || Other.Certainty != Certainty)
                 return false;
             if(Other.Strength != Strength)
                 return false;
