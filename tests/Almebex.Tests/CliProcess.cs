@@ -44,7 +44,12 @@ namespace Almebex.Tests
             return Dir;
         }
 
-        public CliProcess(string AppDir, params string[] Arguments)
+        public CliProcess(string AppDir, params string[] Arguments) : this("Almebex.Cli.dll", AppDir, null, Arguments)
+        {
+        }
+
+        /// <param name="DiscoveryEndpoint">Where stubs/Open.Nat sends its SSDP search, if not null.</param>
+        public CliProcess(string Dll, string AppDir, string DiscoveryEndpoint, params string[] Arguments)
         {
             this.AppDir = AppDir;
             var Info = new ProcessStartInfo("dotnet")
@@ -55,7 +60,9 @@ namespace Almebex.Tests
                 WorkingDirectory = AppDir,
                 UseShellExecute = false
             };
-            Info.ArgumentList.Add(Path.Combine(AppDir, "Almebex.Cli.dll"));
+            if (DiscoveryEndpoint != null)
+                Info.Environment["OPEN_NAT_DISCOVERY_ENDPOINT"] = DiscoveryEndpoint;
+            Info.ArgumentList.Add(Path.Combine(AppDir, Dll));
             foreach (string Argument in Arguments)
                 Info.ArgumentList.Add(Argument);
 

@@ -22,7 +22,7 @@ namespace Almebex.Tests
             string File = Path.Combine(TransferTests.NewFolder(), "file.bin");
             System.IO.File.WriteAllBytes(File, TransferTests.RandomBytes(50_000));
             string SaveDir = TransferTests.NewFolder();
-            using var Peers = new TransferTests.Peers(GenerateParameters(), "-c", "-w", Dhe512, "--verbose", "--console-log");
+            using var Peers = new TransferTests.Peers(GenerateParameters(), null, "-c", "-w", Dhe512, "--verbose", "--console-log");
 
             using (var Initiator = Peers.Initiate("-w", Dhe512, File))
             {

@@ -42,7 +42,8 @@ namespace Almebex.Tests
             private readonly string InitiatorDir = CertificateTests.GenerateCertificate("Alice", "alice");
 
             /// <param name="ParametersFile">A DiffieHellmannParameters.xml that both application directories get.</param>
-            public Peers(string ParametersFile = null, params string[] ListenerOptions)
+            /// <param name="DiscoveryEndpoint">Where the listener's UPnP discovery goes, if not null.</param>
+            public Peers(string ParametersFile = null, string DiscoveryEndpoint = null, params string[] ListenerOptions)
             {
                 string ListenerDir = CertificateTests.GenerateCertificate("Bob", "bob");
                 if (ParametersFile != null)
@@ -50,7 +51,7 @@ namespace Almebex.Tests
                     File.Copy(ParametersFile, Path.Combine(ListenerDir, "DiffieHellmannParameters.xml"));
                     File.Copy(ParametersFile, Path.Combine(InitiatorDir, "DiffieHellmannParameters.xml"));
                 }
-                Listener = new CliProcess(ListenerDir, new[] { "listen", "-i", "127.0.0.1", "-p", Port.ToString() }.Concat(ListenerOptions).ToArray());
+                Listener = new CliProcess("Almebex.Cli.dll", ListenerDir, DiscoveryEndpoint, new[] { "listen", "-i", "127.0.0.1", "-p", Port.ToString() }.Concat(ListenerOptions).ToArray());
                 Listener.WriteLine("bob");
                 Listener.WriteLine("bob");
                 Listener.WaitFor("Listening on 127.0.0.1:" + Port + ". Press ESC to stop.");

@@ -59,22 +59,22 @@ namespace Almebex.Cli.Listening
             ExternalIp = null;
             PipelineSettings = new PipelineSettings(Settings.CommonSettings.Cancel.Token, Settings.CommonSettings.BufferSize, Settings.CommonSettings.MaxMessagesPerTask, Settings.CommonSettings.Parallelism);
             Clearables = new List<IClearable>();
-            if (Settings.IsUpnpEnabled) // if UPNP is enabled create our own listener from UPNP mapping
-            {
-                IPAddress mapping = Upnp.Instance.AddMapping(Protocol.Tcp, Settings.Port, Settings.Port, Settings.UpnpTimeout);
-                ExternalIp = Upnp.Instance.GetExternalIP(Settings.UpnpTimeout);
-                Listener = new Listener(mapping, Settings.Port);
-            }
-            else // else just use the given ip and port
-            {
-                Listener = new Listener(Settings.Ip, Settings.Port);
-            }
         }
 
         public virtual void Listen()
         {
             try
             {
+                if (Settings.IsUpnpEnabled) // if UPNP is enabled create our own listener from UPNP mapping
+                {
+                    IPAddress mapping = Upnp.Instance.AddMapping(Protocol.Tcp, Settings.Port, Settings.Port, Settings.UpnpTimeout);
+                    ExternalIp = Upnp.Instance.GetExternalIP(Settings.UpnpTimeout);
+                    Listener = new Listener(mapping, Settings.Port);
+                }
+                else // else just use the given ip and port
+                {
+                    Listener = new Listener(Settings.Ip, Settings.Port);
+                }
                 ConsoleKey key = ConsoleKey.Enter; // just give a random value
                 ConsoleWriter.WriteLine($"Listening on {Listener.IP}:{Listener.Port}. Press ESC to stop.");
                 if (ExternalIp != null)
@@ -637,7 +637,7 @@ namespace Almebex.Cli.Listening
         {
             if (disposing)
             {
-                Listener.Stop();
+                Listener?.Stop();
                 Settings.CommonSettings.Cancel.Dispose();
             }
         }
