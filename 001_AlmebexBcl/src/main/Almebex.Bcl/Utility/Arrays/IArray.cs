@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace Almebex.Bcl.Utility.Arrays
 {
 	/// <summary>
@@ -12,8 +10,6 @@ namespace Almebex.Bcl.Utility.Arrays
 		new byte this[int i] { get; set; }
 
 		new byte[] ToArray();
-
-		new IEnumerator<byte> GetEnumerator();
 
 		IUnControlledArray AsUnControlled();
 	}
