@@ -114,7 +114,8 @@ namespace Almebex.Tests
             var Watch = Stopwatch.StartNew();
             while (Count(Text, Expected) < Occurrences)
             {
-                if (Watch.ElapsedMilliseconds > Timeout || Process.HasExited && Count(Text, Expected) < Occurrences && Watch.ElapsedMilliseconds > 1000 + Timeout / 100)
+                bool IsOutputFinal = Process.HasExited && Task.WaitAll(Readers, 0);
+                if (Watch.ElapsedMilliseconds > Timeout || IsOutputFinal && Count(Text, Expected) < Occurrences)
                     throw new TimeoutException("\"" + Expected + "\" did not appear. Output of " + string.Join(" ", Process.StartInfo.ArgumentList) + ":" + Environment.NewLine + Text);
                 Thread.Sleep(50);
             }
