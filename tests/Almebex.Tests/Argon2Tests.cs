@@ -1,4 +1,5 @@
 using Almebex.Bcl.Security.KeyDerivation.Argon2;
+using Almebex.Bcl.Security.Utility;
 using Almebex.Bcl.Utility;
 using Xunit;
 
@@ -15,6 +16,15 @@ namespace Almebex.Tests
             byte[] Key = Deriver.Derive(EndianSafeBitConverter.GetBytes("password"), 32);
 
             Assert.Equal("c1628832147d9720c5bd1cfd61367078729f6dfb6f8fea9ff98158e0d7816ed0", System.Convert.ToHexString(Key).ToLowerInvariant());
+        }
+
+        [Fact]
+        public void SensitiveArrayRefusesANegativeIndex()
+        {
+            using var Array = new SensitiveArray(4);
+
+            Assert.Throws<System.IndexOutOfRangeException>(() => Array[-1]);
+            Assert.Throws<System.IndexOutOfRangeException>(() => Array[-1] = 1);
         }
 
         [Fact]

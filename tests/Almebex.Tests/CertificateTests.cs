@@ -4,9 +4,11 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Almebex.Bcl.HighLevel.Utility;
+using Almebex.Bcl.Protocol.FeatureFlags;
 using Almebex.Bcl.Security.Authentication;
 using Almebex.Bcl.Security.Certificate;
 using Almebex.Bcl.Security.KeyDerivation;
+using Almebex.Bcl.Security.KeyDerivation.Argon2;
 using Almebex.Bcl.Security.Storage;
 using Almebex.Bcl.Utility;
 using Almebex.Bcl.Utility.Arrays;
@@ -60,6 +62,29 @@ namespace Almebex.Tests
             Assert.Equal(new DateTime(2030, 1, 31), Certificate.ValidUntil);
             Assert.True(Verifier.VerifySignature(Signature, Data));
             Assert.False(Verifier.VerifySignature(Signature, EndianSafeBitConverter.GetBytes("other data").AsIArray()));
+        }
+
+        [Fact]
+        public async Task BlacklistingATrustedCertificateRevokesTrust()
+        {
+            var Container = XmlStorageContainer.CreateWithArgon2(new Argon2Parameters(1, 64, 1, Argon2Type.id, new byte[16]), Path.Combine(TransferTests.NewFolder(), "CertStorage.xml"));
+            await Container.InitializeAsync(new FixedPassword("secret"), CancellationToken.None);
+            var Manager = new CertificateStorageManager(new AlmebexCertificateFactory(), Container);
+            ICertificate Other = new AlmebexCertificateFactory().Generate("Bob", DateTime.Now.AddYears(1), CertificateFlag.Almebex, AsymmetricAuthenticationFlag.EcDsaSha256P521);
+
+            Manager.AddTrusted(Other);
+            Assert.Equal(CertificateTrustResult.Trusted, await Manager.IsTrustedAsync(Other));
+            Manager.AddBlacklisted(Other);
+            Assert.Equal(CertificateTrustResult.Untrusted, await Manager.IsTrustedAsync(Other));
+        }
+
+        [Fact]
+        public void NullStorageEntriesAreEqual()
+        {
+            StorageEntry Entry = null;
+
+            Assert.True(Entry == null);
+            Assert.False(Entry != null);
         }
 
         [Fact]

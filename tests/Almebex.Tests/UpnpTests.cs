@@ -48,6 +48,11 @@ namespace Almebex.Tests
             Assert.Equal(IPAddress.Loopback, Map.PrivateIp);
             Assert.Equal(new[] { Map }, Mapper.CreatedMappings);
 
+            Environment.SetEnvironmentVariable("OPEN_NAT_DISCOVERY_ENDPOINT", "127.0.0.1:" + TransferTests.FreePort());
+            await Assert.ThrowsAsync<NatDeviceNotFoundException>(() => Mapper.ReleaseAllAsync(1000));
+            Assert.Equal(new[] { Map }, Mapper.CreatedMappings);
+            Environment.SetEnvironmentVariable("OPEN_NAT_DISCOVERY_ENDPOINT", Endpoint);
+
             await Mapper.ReleaseAllAsync(5000);
 
             Router.WaitFor("Mapping deleted: TCP " + MappedPort);

@@ -75,7 +75,7 @@ namespace Almebex.Bcl.Dataflow
         {
             if (IsPauseSignaled)
             {
-                ContinuationSource.SetResult(null);
+                ContinuationSource.TrySetResult(null);
                 IsPauseSignaled = false;
             }
         }
@@ -92,7 +92,7 @@ namespace Almebex.Bcl.Dataflow
 
             if (IsPauseSignaled)
             {
-                ContinuationSource.SetException(Error);
+                ContinuationSource.TrySetException(Error);
                 IsPauseSignaled = false;
             }
         }

@@ -228,6 +228,10 @@ namespace Almebex.Bcl.Dataflow
                     Pipeline.Complete();
                 }
             }
+            OutgoingPrePipelines = OutgoingPrePipelines?.Select(x => x.Recreate()).ToList();
+            OutgoingPostPipelines = OutgoingPostPipelines?.Select(x => x.Recreate()).ToList();
+            IncomingPrePipelines = IncomingPrePipelines?.Select(x => x.Recreate()).ToList();
+            IncomingPostPipelines = IncomingPostPipelines?.Select(x => x.Recreate()).ToList();
             foreach (KeyValuePair<ProcessorPosition, IEnumerable<IPipelineConsumerProducer<T, T>>> Kvp in NewElements)
             {
                 switch (Kvp.Key)
@@ -251,7 +255,7 @@ namespace Almebex.Bcl.Dataflow
                         }
                         else
                         {
-                            List<IPipelineConsumerProducer<T, T>> Pipelines = OutgoingPostPipelines.Select(x => x.Recreate()).ToList();
+                            List<IPipelineConsumerProducer<T, T>> Pipelines = OutgoingPostPipelines.ToList();
                             Pipelines.AddRange(Kvp.Value);
                             OutgoingPostPipelines = Pipelines;
                         }
@@ -263,7 +267,7 @@ namespace Almebex.Bcl.Dataflow
                         }
                         else
                         {
-                            List<IPipelineConsumerProducer<T, T>> Pipelines = IncomingPrePipelines.Select(x => x.Recreate()).ToList();
+                            List<IPipelineConsumerProducer<T, T>> Pipelines = IncomingPrePipelines.ToList();
                             Pipelines.AddRange(Kvp.Value);
                             IncomingPrePipelines = Pipelines;
                         }
@@ -275,7 +279,7 @@ namespace Almebex.Bcl.Dataflow
                         }
                         else
                         {
-                            List<IPipelineConsumerProducer<T, T>> Pipelines = IncomingPostPipelines.Select(x => x.Recreate()).ToList();
+                            List<IPipelineConsumerProducer<T, T>> Pipelines = IncomingPostPipelines.ToList();
                             Pipelines.AddRange(Kvp.Value);
                             IncomingPostPipelines = Pipelines;
                         }

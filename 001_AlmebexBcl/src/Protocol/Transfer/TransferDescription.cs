@@ -151,7 +151,7 @@ namespace Almebex.Bcl.Protocol.Transfer
             }
             StartingIndex++;
 
-            elements = TransferElement.ParseAllElements(Data, StartingIndex, Count);
+            elements = TransferElement.ParseAllElements(Data, StartingIndex, End - StartingIndex);
             FinalizeElements();
         }
 

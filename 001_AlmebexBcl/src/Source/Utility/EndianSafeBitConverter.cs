@@ -92,7 +92,7 @@ namespace Almebex.Bcl.Utility
         {
             return BitConverter.IsLittleEndian 
                 ? BitConverter.ToUInt16(Binary, Index) 
-                : BitConverter.ToUInt16(Binary.Reverse().ToArray(), Index);
+                : BitConverter.ToUInt16(Binary.Reverse().ToArray(), Binary.Length - Index - GetUShortLength());
         }
 
         public static ushort GetUShort(byte[] Binary, ref int Index)
@@ -113,7 +113,7 @@ namespace Almebex.Bcl.Utility
         {
             return BitConverter.IsLittleEndian
                 ? BitConverter.ToUInt32(Binary, Index)
-                : BitConverter.ToUInt32(Binary.Reverse().ToArray(), Index);
+                : BitConverter.ToUInt32(Binary.Reverse().ToArray(), Binary.Length - Index - GetUIntLength());
         }
 
         public static uint GetUInt(byte[] Binary, ref int Index)
@@ -134,7 +134,7 @@ namespace Almebex.Bcl.Utility
         {
             return BitConverter.IsLittleEndian
                 ? BitConverter.ToUInt64(Binary, Index)
-                : BitConverter.ToUInt64(Binary.Reverse().ToArray(), Index);
+                : BitConverter.ToUInt64(Binary.Reverse().ToArray(), Binary.Length - Index - GetULongLength());
         }
 
         public static ulong GetULong(byte[] Binary, ref int Index)

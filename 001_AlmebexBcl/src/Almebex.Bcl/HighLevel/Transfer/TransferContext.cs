@@ -207,7 +207,7 @@ namespace Almebex.Bcl.HighLevel.Transfer
                                  Communicator?.AbortConnection();
                                  lock (Sync)
                                  {
-                                     tokenRegistration.Dispose();
+                                     tokenRegistration.Unregister();
                                      Reporter.StopMeasurement();
                                      foreach (var file in Streams.Values)
                                      {
@@ -330,7 +330,7 @@ namespace Almebex.Bcl.HighLevel.Transfer
 
                     Reporter.Dispose();
 
-                    tokenRegistration.Dispose();
+                    tokenRegistration.Unregister();
                     foreach (var stream in Streams.Values)
                     {
                         stream.Dispose();

@@ -74,7 +74,7 @@ namespace Almebex.Bcl.Protocol.Packets
                 // Left: continued, right: re-usable
                 for(int i = 0; i < Left.Count; i++)
                 {
-                    if (Left[i] != Right[i] + 128)
+                    if (Left[i] != Right[i] + (i == 0 ? 128 : 0))
                         return false;
                 }
                 return true;
@@ -84,7 +84,7 @@ namespace Almebex.Bcl.Protocol.Packets
                 // Left: re-usable, right: continued
                 for (int i = 0; i < Left.Count; i++)
                 {
-                    if (Left[i] + 128 != Right[i])
+                    if (Left[i] + (i == 0 ? 128 : 0) != Right[i])
                         return false;
                 }
                 return true;

@@ -33,7 +33,7 @@ namespace Almebex.Bcl.Security.Utility {
 
 		public byte this[int i] {
 			get {
-				if (i >= Count) {
+				if (i < 0 || i >= Count) {
 					throw new IndexOutOfRangeException();
 				} else if (IsDisposed) {
 					throw new ObjectDisposedException(nameof(IArray));
@@ -42,7 +42,7 @@ namespace Almebex.Bcl.Security.Utility {
 				return Marshal.ReadByte(UnmanagedPointer, i);
 			}
 			set {
-				if (i >= Count) {
+				if (i < 0 || i >= Count) {
 					throw new IndexOutOfRangeException();
 				} else if (IsDisposed) {
 					throw new ObjectDisposedException(nameof(IArray));

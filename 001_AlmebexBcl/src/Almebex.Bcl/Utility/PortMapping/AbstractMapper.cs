@@ -94,7 +94,6 @@ namespace Almebex.Bcl.Utility.PortMapping
             lock (this.Sync)
             {
                 ClonedMaps = new List<Mapping>(this.Mappings);
-                this.Mappings.Clear();
             }
 
             if (ClonedMaps.Count == 0)

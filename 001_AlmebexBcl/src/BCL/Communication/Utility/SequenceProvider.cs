@@ -36,7 +36,7 @@ namespace Almebex.Bcl.Communication.Utility
 					sequenceNumber++;
 				}
 
-				return sequenceNumber;
+				return sequenceNumber - 1;
 			}
 		}
 
@@ -46,7 +46,7 @@ namespace Almebex.Bcl.Communication.Utility
 			{
 				checked
 				{
-					return sequenceNumber + 1;
+					return sequenceNumber;
 				}
 			}
 		}

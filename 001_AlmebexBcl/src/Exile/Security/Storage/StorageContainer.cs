@@ -146,6 +146,10 @@ namespace Almebex.Bcl.Security.Storage
 
                 throw;
             }
+            finally
+            {
+                ArrayUtilities.Destroy(pass);
+            }
 
             this.IsCleared = false;
             this.IsInitialized = true;

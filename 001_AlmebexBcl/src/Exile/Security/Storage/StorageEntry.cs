@@ -97,7 +97,7 @@ namespace Almebex.Bcl.Security.Storage
         {
             if (First is null)
             {
-                return false;
+                return Second is null;
             }
 
             return First.Equals(Second);

@@ -156,7 +156,7 @@ namespace Almebex.Bcl.HighLevel.Utility
                 throw new ArgumentNullException(nameof(Certificate));
             }
 
-            if (GetTrustedCertificates().Where(x => x.Verify()).Contains(Certificate))
+            if (GetTrustedCertificates().Where(x => x.Verify()).Contains(Certificate) && !GetBlacklistedCertificates().Contains(Certificate))
             {
                 return CertificateTrustResult.Trusted;
             }

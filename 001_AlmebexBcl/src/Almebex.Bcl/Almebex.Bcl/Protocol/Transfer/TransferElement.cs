@@ -316,7 +316,8 @@ namespace Almebex.Bcl.Protocol.Transfer
             IDictionary<ulong, ITransferElement> Tree = new Dictionary<ulong, ITransferElement>();
             TransferElement Root = new TransferElement();
             Tree.Add(Root.ID, Root);
-            while (StartingIndex < Count)
+            int End = StartingIndex + Count;
+            while (StartingIndex < End)
             {
                 TransferElement Element = new TransferElement(Data, ref StartingIndex);
                 Tree.Add(Element.ID, Element);
