@@ -111,11 +111,15 @@ namespace Almebex.Tests
         [Theory]
         [InlineData("-d", "1", "64", "1", "16", "x")]
         [InlineData("-t", "CAL-UNKNOWN")]
-        public void GenerateCertificateRejectsWrongOptions(params string[] Options)
+        public void GenerateCertificateRejectsWrongOptionsAndKeepsTheStore(params string[] Options)
         {
-            string Output = CliProcess.Run(CliProcess.NewAppDir(), "secret\nsecret\n", new[] { "generate-certificate", "Alice" }.Concat(Options).ToArray());
+            string AppDir = GenerateCertificate("Alice", "secret");
+            string Store = File.ReadAllText(Path.Combine(AppDir, "CertStorage.xml"));
+
+            string Output = CliProcess.Run(AppDir, "secret\nsecret\n", new[] { "generate-certificate", "Alice" }.Concat(Options).ToArray());
 
             Assert.Contains("Invalid arguments. (", Output);
+            Assert.Equal(Store, File.ReadAllText(Path.Combine(AppDir, "CertStorage.xml")));
         }
 
         [Fact]

@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using Almebex.Cli.Utility;
 using Xunit;
 
 namespace Almebex.Tests
@@ -12,6 +14,21 @@ namespace Almebex.Tests
 
             Assert.Contains("Usage as initiator: i <IP or URL address>[ <port>] [Arguments] <path>", Output);
             Assert.Contains("BENCHMARK-ARGON2", Output);
+        }
+
+        [Fact]
+        public void InputAtItsEndIsNotAvailable()
+        {
+            TextReader In = Console.In;
+            Console.SetIn(new StringReader(""));
+            try
+            {
+                Assert.False(ConsoleReader.IsInputAvailable());
+            }
+            finally
+            {
+                Console.SetIn(In);
+            }
         }
 
         [Fact]

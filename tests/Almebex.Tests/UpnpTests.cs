@@ -70,6 +70,11 @@ namespace Almebex.Tests
             Assert.Contains(Upnp.Instance.GetAllMappings(5000), x => x.PublicPort == MappedPort && x.PrivateIP.Equals(IPAddress.Loopback));
             Assert.Equal(IPAddress.Parse(ExternalIp), Upnp.Instance.GetExternalIP(5000));
 
+            Environment.SetEnvironmentVariable("OPEN_NAT_DISCOVERY_ENDPOINT", "127.0.0.1:" + TransferTests.FreePort());
+            Assert.Throws<AggregateException>(() => Upnp.Instance.ReleaseAll(1000));
+            Assert.Contains(Upnp.Instance.CreatedMappings, x => x.PublicPort == MappedPort);
+            Environment.SetEnvironmentVariable("OPEN_NAT_DISCOVERY_ENDPOINT", Endpoint);
+
             Upnp.Instance.ReleaseAll(5000);
 
             Router.WaitFor("Mapping deleted: TCP " + MappedPort);

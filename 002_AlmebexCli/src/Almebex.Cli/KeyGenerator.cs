@@ -29,11 +29,7 @@ namespace Almebex.Cli
             if (Arguments.Length < 2)
                 throw new ArgumentException("Too few arguments.");
 
-            // Delete save file if it already exists
             string Path = System.IO.Path.Combine(SaveDirectory, "CertStorage.xml");
-
-            if (File.Exists(Path))
-                File.Delete(Path);
 
             if (!Directory.Exists(SaveDirectory))
                 Directory.CreateDirectory(SaveDirectory);
@@ -129,6 +125,9 @@ namespace Almebex.Cli
 
                 Certificate = new AlmebexCertificateFactory().Generate(Name, new DateTime((int)Year, Month, Day), FeatureFlags.CertificateFlag.Almebex, Cert);
 
+                // Delete save file if it already exists, now that the arguments are all parsed
+                if (File.Exists(Path))
+                    File.Delete(Path);
 
                 CertificateStorageManager Manager = new CertificateStorageManager(new AlmebexCertificateFactory(), Container, null);
 
@@ -154,6 +153,9 @@ namespace Almebex.Cli
 
                 Certificate = new AlmebexCertificateFactory().Generate(Name, new DateTime((int)Year, Month, Day), FeatureFlags.CertificateFlag.Almebex, Cert);
 
+                // Delete save file if it already exists, now that the arguments are all parsed
+                if (File.Exists(Path))
+                    File.Delete(Path);
 
                 CertificateStorageManager Manager = new CertificateStorageManager(new AlmebexCertificateFactory(), Container, null);
 

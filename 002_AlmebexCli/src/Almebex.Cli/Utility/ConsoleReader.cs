@@ -70,7 +70,7 @@ namespace Almebex.Cli.Utility
         public static bool IsInputAvailable()
         {
             lock (Sync)
-                return Console.In.Peek() != 0;
+                return Console.In.Peek() != -1;
         }
 
         public static bool IsKeyAvailable()

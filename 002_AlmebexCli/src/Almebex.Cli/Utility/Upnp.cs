@@ -98,7 +98,6 @@ public class Upnp
         lock (Sync)
         {
             cloned = new List<Mapping>(createdMappings);
-            createdMappings.Clear();
         }
 
         if (cloned.Count == 0)
@@ -113,6 +112,10 @@ public class Upnp
             try
             {
                 await discovered.DeletePortMapAsync(Map).ConfigureAwait(false);
+                lock (Sync)
+                {
+                    createdMappings.Remove(Map);
+                }
             }
             catch (Exception ex)
             {

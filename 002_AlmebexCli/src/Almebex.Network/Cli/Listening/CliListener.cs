@@ -200,7 +200,6 @@ namespace Almebex.Cli.Listening
                     ConsoleWriter.WriteLine($"Transfer finished, elapsed time: {result.Item1.Minutes}:{result.Item1.Seconds:00}, average speed: {speed:N2} megabit/s");
                 }, () =>
                 {
-                    Settings.CommonSettings.Cancel.Cancel();
                     communicator?.AbortConnection();
                     communicator?.Dispose();
                 });
@@ -229,7 +228,7 @@ namespace Almebex.Cli.Listening
 
         protected virtual (TimeSpan Elapsed, ulong TransferredBytes) Receive(ICommunicator Connection)
         {
-            List<IClearable> ConnectionClearables = new List<IClearable>(); // a temporary list of clearables for this connection
+            List<IClearable> ConnectionClearables = Clearables; // the clearables of this connection, emptied when it ends
             try
             {
                 Connection.SendSpeedLimit = Settings.CommonSettings.SendSpeedLimit;
