@@ -5,7 +5,7 @@ using Almebex.Bcl.Security.Symmetric;
 
 namespace Almebex.Bcl.Dataflow.Pipeline.Receive
 {
-	public partial class Decryptor : TransformingElement<IRawPacket, IRawPacket>
+	public class Decryptor : TransformingElement<IRawPacket, IRawPacket>
 	{
 		protected IDecryptor Decrypt { get; }
 

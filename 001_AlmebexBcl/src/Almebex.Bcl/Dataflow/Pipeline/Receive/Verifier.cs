@@ -5,7 +5,7 @@ using Almebex.Bcl.Security.Authentication;
 
 namespace Almebex.Bcl.Dataflow.Pipeline.Receive
 {
-	public partial class Verifier : TransformingElement<IRawPacket, IRawPacket>
+	public class Verifier : TransformingElement<IRawPacket, IRawPacket>
 	{
 		protected IMessageVerifier MessageVerifier { get; }
 

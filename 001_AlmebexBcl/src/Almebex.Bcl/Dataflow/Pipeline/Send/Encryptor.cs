@@ -8,7 +8,7 @@ using Almebex.Bcl.Security.Symmetric;
 
 namespace Almebex.Bcl.Dataflow.Pipeline.Send
 {
-	public partial class Encryptor : TransformingElement<IRawPacket, IRawPacket>
+	public class Encryptor : TransformingElement<IRawPacket, IRawPacket>
 	{
 		protected IEncryptor Encrypt { get; }
 

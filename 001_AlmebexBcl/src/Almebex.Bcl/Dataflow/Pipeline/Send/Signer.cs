@@ -6,7 +6,7 @@ using Almebex.Bcl.Security.Authentication;
 
 namespace Almebex.Bcl.Dataflow.Pipeline.Send
 {
-	public partial class Signer : TransformingElement<IRawPacket, IRawPacket>
+	public class Signer : TransformingElement<IRawPacket, IRawPacket>
 	{
 		protected virtual IMessageSigner MessageSigner { get; }
 
