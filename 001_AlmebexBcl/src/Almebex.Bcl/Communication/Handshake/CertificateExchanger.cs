@@ -59,7 +59,7 @@ namespace Almebex.Bcl.Communication.Handshake
         /// <summary>Processes the certificate exchange of the other side and validates all certificates.</summary>
         /// <param name="IsInitiator">Whether this instance represents the initiator.</param>
         /// <returns>A task that represents the completion of the task. The task contains the processed certificate exachange result.</returns>
-        public virtual async Task<(byte[] InitiatorVector, byte[] AcceptorVector, byte[] InitiatorSignature, byte[] AcceptorSignature, byte[], byte[])> ReceiveCertificateExchangeAsync(bool IsInitiator)
+        public virtual async Task<(byte[] InitiatorVector, byte[] AcceptorVector, byte[] Certificate, byte[] Signature, byte[] ExchangeData, byte[] SignatureBlock)> ReceiveCertificateExchangeAsync(bool IsInitiator)
         {
             try
             {
@@ -70,10 +70,10 @@ namespace Almebex.Bcl.Communication.Handshake
                     Logger.Log(this, LogLevel.Information, "Certificate exchange response received.");
 
                 await Context.Processor.CompleteIncomingPipelineAsync().ConfigureAwait(false);
-                var (SignedData, HandshakeAuthenticationCode, SignedDataSignature, CertificateData) = new HandshakePacket(ArrayFactory).ParseExchange(Packets, Context.OtherStructure);
+                var (Certificate, OtherIv, Signature, SignatureBlock) = new HandshakePacket(ArrayFactory).ParseExchange(Packets, Context.OtherStructure);
 
-                return IsInitiator ? (Iv, HandshakeAuthenticationCode, SignedData, SignedDataSignature, Data, CertificateData) :
-                                     (HandshakeAuthenticationCode, Iv, SignedData, SignedDataSignature, Data, CertificateData);
+                return IsInitiator ? (Iv, OtherIv, Certificate, Signature, Data, SignatureBlock) :
+                                     (OtherIv, Iv, Certificate, Signature, Data, SignatureBlock);
             }
             catch (Exception Exception)
             {
