@@ -17,6 +17,7 @@ using Almebex.Bcl.Protocol.Packets.Structure;
 using Almebex.Bcl.Security.Certificate;
 using Almebex.Bcl.Security.Authentication;
 using Almebex.Bcl.Logging;
+using Almebex.Bcl.Protocol;
 
 namespace Almebex.Bcl.Communication.Handshake
 {
@@ -27,7 +28,7 @@ namespace Almebex.Bcl.Communication.Handshake
             ProtocolVersionFlag.Version5
         };
 
-        #region Eh fields
+        #region Fields
         protected IEnumerable<ProtocolVersionFlag> ProtocolVersions { get; }
         protected ICertificateTruster CertificateTruster { get; }
         protected ICertificateProvider CertificateProvider { get; }
@@ -106,7 +107,7 @@ namespace Almebex.Bcl.Communication.Handshake
         {
             if (Context == null) throw new ArgumentNullException(nameof(Context));
             if (Settings == null) throw new ArgumentNullException(nameof(Settings));
-            var handshaker = new Handshaker(Context, ArrayFactory, 1);
+            var handshaker = new Handshaker(Context, ArrayFactory, Constants.MaximalAllowedPacketCountDuringHandshake);
             var supported = CertificateFactory.GetAllSupported();
             var offered = CertificateProvider.GetCertificates();
             if (Logger.IsInformationLoggingEnabled)
@@ -117,9 +118,9 @@ namespace Almebex.Bcl.Communication.Handshake
                     Logger.Log(this, LogLevel.Information, "    " + x.Name);
                 }
                 Logger.Log(this, LogLevel.Information, "Supported certificates of this side: ");
-                foreach (var (Ty, Al) in supported)
+                foreach (var (CertificateType, Algorithm) in supported)
                 {
-                    Logger.Log(this, LogLevel.Information, "    " + Ty.Name + "/" + Al.Name);
+                    Logger.Log(this, LogLevel.Information, "    " + CertificateType.Name + "/" + Algorithm.Name);
                 }
             }
             if (IsInitiator)
@@ -180,13 +181,13 @@ namespace Almebex.Bcl.Communication.Handshake
             OnCertificateSelected?.Invoke(this, OwnCertificate);
             if (SupportedProtocolVersions.Contains(ChoosenVersion))
             {
-                var exchanger = new CertificateExchanger(Context, ArrayFactory, new CryptoRandom().GetBytes(128), 1);
+                var exchanger = new CertificateExchanger(Context, ArrayFactory, new CryptoRandom().GetBytes(Constants.DefaultRandomStrength), Constants.MaximalAllowedPacketCountDuringHandshake);
                 var InitiatorIv = default(byte[]);
                 var ListenerIv = default(byte[]);
                 var OtherCertBytes = default(byte[]);
-                var Hmac = default(byte[]);
+                var Signature = default(byte[]);
                 var ExchangeData = default(byte[]);
-                var Iv = default(byte[]);
+                var SignatureBlock = default(byte[]);
                 var ownExchangeData = default(byte[]);
                 var signer = default(IMessageSigner);
                 if (IsInitiator)
@@ -204,7 +205,7 @@ namespace Almebex.Bcl.Communication.Handshake
                     OnWaitingForOtherSide?.Invoke(this, EventArgs.Empty);
                     ownExchangeData = await exchanger.SendCertificateExchangeAsync(OwnCertificate.ExportBytes(), OwnHandshakeData, signer).ConfigureAwait(false);
                 }
-                (InitiatorIv, ListenerIv, OtherCertBytes, Hmac, ExchangeData, Iv) = await exchanger.ReceiveCertificateExchangeAsync(IsInitiator).ConfigureAwait(false);
+                (InitiatorIv, ListenerIv, OtherCertBytes, Signature, ExchangeData, SignatureBlock) = await exchanger.ReceiveCertificateExchangeAsync(IsInitiator).ConfigureAwait(false);
                 var otherCertificate = CertificateFactory.Parse(OtherCertBytes);
                 if (!otherCertificate.Verify())
                 {
@@ -212,7 +213,7 @@ namespace Almebex.Bcl.Communication.Handshake
                     throw new InvalidCertificateException(otherCertificate, "The certificate of the other side was invalid.");
                 }
                 var verifier = otherCertificate.CreateVerifier();
-                if (!VerifyMessages(verifier, OtherHandshakeData, Iv, Hmac))
+                if (!VerifyMessages(verifier, OtherHandshakeData, SignatureBlock, Signature))
                 {
                     Logger.Log(this, LogLevel.Error, "The handshake and certificate exchange failed to authenticate.");
                     throw new MessageAuthenticationFailedException("The handshake and certificate exchange failed to authenticate.");
