@@ -83,7 +83,7 @@ namespace Almebex.Bcl.Communication.KeyNegotiation
         /// <returns>Negotiation result.</returns>
         public virtual async Task<IKeyNegotiationResult> InitiateKeyNegotiationAsync(ICommunicationContext Context)
         {
-            if(Logger.IsInformationLoggingEnabled) LogSartOfNegotiation();
+            if(Logger.IsInformationLoggingEnabled) LogStartOfNegotiation();
 
             var Initiator = new KeyNegotiationInitiator(Context, ArrayFactory);
 
@@ -107,7 +107,7 @@ namespace Almebex.Bcl.Communication.KeyNegotiation
         {
             (IEnumerable<byte[]> Exchanges, IEnumerable<byte[]> Ciphers) Offered;
 
-            if (Logger.IsInformationLoggingEnabled) LogSartOfNegotiation();
+            if (Logger.IsInformationLoggingEnabled) LogStartOfNegotiation();
 
             var Listener = new KeyNegotiationListener(Context, ArrayFactory);
 
@@ -186,15 +186,15 @@ namespace Almebex.Bcl.Communication.KeyNegotiation
         /// <summary>
         /// Logging about negotiation start on information level.
         /// </summary>
-        protected virtual void LogSartOfNegotiation()
+        protected virtual void LogStartOfNegotiation()
         {
-            Logger.Log(this, LogLevel.Information, "Starting key negotiation, supported key exchanges of this side: ", "LogSartOfNegotiation");
+            Logger.Log(this, LogLevel.Information, "Starting key negotiation, supported key exchanges of this side: ", nameof(LogStartOfNegotiation));
 
             var Border = "    ";
-            foreach (var Item in SupportedExchanges) Logger.Log(this, LogLevel.Information, Border + Item.Name, "LogSartOfNegotiation");
+            foreach (var Item in SupportedExchanges) Logger.Log(this, LogLevel.Information, Border + Item.Name, nameof(LogStartOfNegotiation));
 
-            Logger.Log(this, LogLevel.Information, "Supported ciphers of this side: ", "LogSartOfNegotiation");
-            foreach (var Item in SupportedCiphers) Logger.Log(this, LogLevel.Information, Border + Item.Name, "LogSartOfNegotiation");
+            Logger.Log(this, LogLevel.Information, "Supported ciphers of this side: ", nameof(LogStartOfNegotiation));
+            foreach (var Item in SupportedCiphers) Logger.Log(this, LogLevel.Information, Border + Item.Name, nameof(LogStartOfNegotiation));
         }
     }
 }
