@@ -99,7 +99,7 @@ namespace Almebex.Bcl.Communication.KeyExchange
                 if (Flag == KeyExchangeFlag.DhE4096 || Flag == KeyExchangeFlag.DhE4096Pw ||
                     Flag == KeyExchangeFlag.DhE512)
                 {
-                    var certainty = Flag == KeyExchangeFlag.DhE512 ? 1 : 128;
+                    var certainty = Flag == KeyExchangeFlag.DhE512 ? Constants.TestDiffieHellmannCertaintyRequirement : Constants.RegularDiffieHellmannCertaintyRequirement;
                     var strength = Flag == KeyExchangeFlag.DhE512 ? 512 : 4096;
 
                     try

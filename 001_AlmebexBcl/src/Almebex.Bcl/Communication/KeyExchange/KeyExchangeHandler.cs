@@ -295,9 +295,9 @@ namespace Almebex.Bcl.Communication.KeyExchange
             if (Exchange.IsPasswordNeeded)
             {
                 var Password = await PasswordProvider.GetPasswordAsync(Settings.Token).ConfigureAwait(false);
-                using (var Rfc = new Rfc2898DeriveBytes(Password, Salt, 13333))
+                using (var Rfc = new Rfc2898DeriveBytes(Password, Salt, Constants.Pbkdf2RoundsForKeyExchange))
                 {
-                    var Derived = Rfc.GetBytes(64);
+                    var Derived = Rfc.GetBytes(Constants.Pbkdf2PasswordLengthForKeyExchange);
                     ArrayUtilities.Destroy(Password);
                     return Derived;
                 }

@@ -1,4 +1,5 @@
 using Almebex.Bcl.Dataflow;
+using Almebex.Bcl.Protocol;
 using Almebex.Bcl.Utility;
 using System.Threading.Tasks.Dataflow;
 
@@ -15,7 +16,7 @@ namespace Almebex.Bcl.HighLevel.Utility
         /// Create an instance of the default <see cref="TechnicalSettingCatalog"/>. This is
         /// what will be used if no parameters are specified.
         /// </summary>
-        public static TechnicalSettingCatalog CreateDefault() => new TechnicalSettingCatalog(20, 5, 0, 120000, 120000, 20000, -1, -1, false);
+        public static TechnicalSettingCatalog CreateDefault() => new TechnicalSettingCatalog(20, 5, 0, Constants.RecommendedSendTimeout, Constants.RecommendedReceiveTimeout, Constants.RecommendedEndingTimeout, -1, -1, false);
 
         /// <summary>
         /// The number of messages per Task that is spawned.
