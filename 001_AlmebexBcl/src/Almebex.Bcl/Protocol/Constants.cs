@@ -6,7 +6,7 @@ namespace Almebex.Bcl.Protocol
     public class Constants
     {
         /// <summary>
-        /// The default port for the UdpSocket.
+        /// The default port of the listener.
         /// </summary>
         public const int Port = 13313;
         /// <summary>

@@ -2,6 +2,7 @@ using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
+using Almebex.Bcl.Protocol;
 using Almebex.Bcl.Security.Utility;
 using Almebex.Bcl.Utility;
 using Almebex.Bcl.Utility.Arrays;
@@ -85,7 +86,7 @@ namespace Almebex.Bcl.Security.Authentication
             SignatureSize = RsaKey.Strength / 8;
             Signer = new PssSigner(new RsaEngine(), HashAlgorithm, HashAlgorithm.GetDigestSize());
             DigestRandomGenerator DigestGen = new DigestRandomGenerator(new Sha512Digest());
-            DigestGen.AddSeedMaterial(new CryptoRandom().GetBytes(128));
+            DigestGen.AddSeedMaterial(new CryptoRandom().GetBytes(Constants.DefaultRandomStrength));
             SecureRandom SecRandom = new SecureRandom(DigestGen);
 
             if (IsForSigning)
@@ -93,7 +94,7 @@ namespace Almebex.Bcl.Security.Authentication
                 Signer.Init(true, new ParametersWithRandom(new RsaKeyUtilities().GetRsaPrivateParameters(RsaKey), SecRandom));
                 Checker = new PssSigner(new RsaEngine(), HashAlgorithm, HashAlgorithm.GetDigestSize());
                 DigestRandomGenerator DigestGenChecker = new DigestRandomGenerator(new Sha512Digest());
-                DigestGenChecker.AddSeedMaterial(new CryptoRandom().GetBytes(128));
+                DigestGenChecker.AddSeedMaterial(new CryptoRandom().GetBytes(Constants.DefaultRandomStrength));
                 Checker.Init(false, new ParametersWithRandom(new RsaKeyUtilities().GetRsaPublicParameters(RsaKey), new SecureRandom(DigestGenChecker)));
             }
             else

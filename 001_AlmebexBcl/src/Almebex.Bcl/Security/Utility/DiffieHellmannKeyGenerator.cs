@@ -5,6 +5,7 @@ using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Prng;
 using Org.BouncyCastle.Security;
+using Almebex.Bcl.Protocol;
 using Almebex.Bcl.Utility;
 
 namespace Almebex.Bcl.Security.Utility
@@ -23,9 +24,9 @@ namespace Almebex.Bcl.Security.Utility
             var paramGen = new DHParametersGenerator();
             var digest = new Sha512Digest();
 
-            var rand1 = new CryptoRandom();
+            var cryptoRandom = new CryptoRandom();
             var rng = new DigestRandomGenerator(digest);
-            rng.AddSeedMaterial(rand1.GetBytes(128));
+            rng.AddSeedMaterial(cryptoRandom.GetBytes(Constants.DefaultRandomStrength));
             var secRand = new SecureRandom(rng);
 
             paramGen.Init(Strength, Certainty, secRand);
@@ -45,9 +46,9 @@ namespace Almebex.Bcl.Security.Utility
                                              EndianSafeBitConverter.BytesToBcBigInteger(Parameters.Q));
 
             var digest = new Sha512Digest();
-            var rand1 = new CryptoRandom();
+            var cryptoRandom = new CryptoRandom();
             var rng = new DigestRandomGenerator(digest);
-            rng.AddSeedMaterial(rand1.GetBytes(128));
+            rng.AddSeedMaterial(cryptoRandom.GetBytes(Constants.DefaultRandomStrength));
             var secRand = new SecureRandom(rng);
 
             var keyGenParams = new DHKeyGenerationParameters(secRand, cryptoParams);

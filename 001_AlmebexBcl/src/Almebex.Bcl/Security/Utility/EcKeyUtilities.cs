@@ -9,6 +9,7 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Prng;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
+using Almebex.Bcl.Protocol;
 using Almebex.Bcl.Utility;
 
 namespace Almebex.Bcl.Security.Utility
@@ -98,10 +99,10 @@ namespace Almebex.Bcl.Security.Utility
 
             var generator = new ECKeyPairGenerator(Algorithm);
 
-            var rand1 = new CryptoRandom();
+            var cryptoRandom = new CryptoRandom();
             var digest = new Org.BouncyCastle.Crypto.Digests.Sha512Digest();
             var rng = new DigestRandomGenerator(digest);
-            rng.AddSeedMaterial(rand1.GetBytes(128));
+            rng.AddSeedMaterial(cryptoRandom.GetBytes(Constants.DefaultRandomStrength));
             var rand = new SecureRandom(rng);
             var param = new ECKeyGenerationParameters(NistNamedCurves.GetOid(CurveName), rand);
 

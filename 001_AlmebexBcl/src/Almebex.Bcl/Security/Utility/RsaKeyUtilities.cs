@@ -4,6 +4,7 @@ using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Prng;
 using Org.BouncyCastle.Security;
+using Almebex.Bcl.Protocol;
 using Almebex.Bcl.Utility;
 using System;
 using System.Linq;
@@ -45,7 +46,7 @@ namespace Almebex.Bcl.Security.Utility {
 #pragma warning disable RECS0090
 			RsaKeyPairGenerator Generator = new RsaKeyPairGenerator();
 			DigestRandomGenerator RandomGenerator = new DigestRandomGenerator(new Sha512Digest());
-			RandomGenerator.AddSeedMaterial(new CryptoRandom().GetBytes(128));
+			RandomGenerator.AddSeedMaterial(new CryptoRandom().GetBytes(Constants.DefaultRandomStrength));
 			SecureRandom BouncyRandom = new SecureRandom(RandomGenerator);
 			Generator.Init(new RsaKeyGenerationParameters(new Org.BouncyCastle.Math.BigInteger("65537"),
 				BouncyRandom, Strength, Certainty));

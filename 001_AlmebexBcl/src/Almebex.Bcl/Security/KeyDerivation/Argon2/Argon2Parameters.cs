@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
+using Almebex.Bcl.Protocol;
 using Almebex.Bcl.Security.Storage;
 using Almebex.Bcl.Security.Utility;
 using Almebex.Bcl.Utility;
@@ -19,7 +20,7 @@ namespace Almebex.Bcl.Security.KeyDerivation.Argon2
                 Argon2Deriver.DefaultMemoryCost,
                 Argon2Deriver.DefaultParallelism,
                 Argon2Deriver.DefaultType,
-                new CryptoRandom().GetBytes(128)
+                new CryptoRandom().GetBytes(Constants.DefaultRandomStrength)
                 );
         }
 
