@@ -190,10 +190,9 @@ namespace Almebex.Bcl.HighLevel.Utility
             }
             else
             {
-                var oldEntry = storageGroup;
                 if (Container.Remove(storageGroup))
                 {
-                    Container.Add(new StorageObject(StorageName, oldEntry.Entries.Values, new StorageObject[] { Certificate.Export() }, oldEntry));
+                    Container.Add(new StorageObject(StorageName, storageGroup.Entries.Values, new StorageObject[] { Certificate.Export() }, storageGroup));
                 }
                 else
                 {

@@ -12,7 +12,7 @@ namespace Almebex.Bcl.Protocol.FeatureFlags
         {
             get
             {
-                return new KeyExchangeFlag("Key exchange", "DHE 512", "512 bit ephemeral Diffie-Hellmann exchange, only for testing.", "EX-TEST-DHE512", default);
+                return new KeyExchangeFlag("Key exchange", "DHE 512", "512 bit ephemeral Diffie-Hellmann exchange, only for testing.", "EX-TEST-DHE512", false);
             }
         }
 
@@ -23,7 +23,7 @@ namespace Almebex.Bcl.Protocol.FeatureFlags
         {
             get
             {
-                return new KeyExchangeFlag("Key exchange", "DHE 4096", "4096 bit ephemeral Diffie-Hellmann exchange.", "EX-DHE4096", default);
+                return new KeyExchangeFlag("Key exchange", "DHE 4096", "4096 bit ephemeral Diffie-Hellmann exchange.", "EX-DHE4096", false);
             }
         }
 

@@ -217,10 +217,10 @@ namespace Almebex.Bcl.Protocol.Packets
                 string CategoryName = EndianSafeBitConverter.GetString(
                     BinaryData.GetUnderlyingArray(), i, Length);
                 i += Length;
-                byte Item = BinaryData[i++];
-                byte[] Value = new byte[Item];
+                byte ValueLength = BinaryData[i++];
+                byte[] Value = new byte[ValueLength];
                 Buffer.BlockCopy(BinaryData.GetUnderlyingArray(), i, Value, 0, Value.Length);
-                i += Item;
+                i += ValueLength;
                 Result.Add(CategoryName, Value);
             }
             return Result;

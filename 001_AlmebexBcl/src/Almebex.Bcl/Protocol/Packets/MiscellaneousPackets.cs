@@ -69,8 +69,8 @@ namespace Almebex.Bcl.Protocol.Packets
         public virtual IRawPacket CreateKeepAlivePacket(IPacketStructure Structure)
         {
             byte[] data = new byte[32];
-            Random rg = new Random();
-            rg.NextBytes(data);
+            Random random = new Random();
+            random.NextBytes(data);
             return CreatePacket((NonPooledArray)data, PacketTypeHelper.CreateSingleFrom(KnownPacketTypes.KeepAlive), Structure);
         }
     }

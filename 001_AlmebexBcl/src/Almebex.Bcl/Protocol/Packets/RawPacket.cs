@@ -204,20 +204,20 @@ namespace Almebex.Bcl.Protocol.Packets
         {
             try
             {
-                var Data = this.Structure.PacketParts[PartKey];
+                var Part = this.Structure.PacketParts[PartKey];
                 IArray Return;
-                if (Data.IsMadeOfSubParts)
+                if (Part.IsMadeOfSubParts)
                 {
-                    if (Data.SubParts.Count == 1)
+                    if (Part.SubParts.Count == 1)
                     {
-                        Return = DoReturnIndependent ? this.Parts[Data.SubParts[0]].Copy(this.ArrayFactory) : this.Parts[Data.SubParts[0]];
+                        Return = DoReturnIndependent ? this.Parts[Part.SubParts[0]].Copy(this.ArrayFactory) : this.Parts[Part.SubParts[0]];
                     }
                     else
                     {
-                        var SubParts = new IArray[Data.SubParts.Count];
-                        for (int i = 0; i < Data.SubParts.Count; i++)
+                        var SubParts = new IArray[Part.SubParts.Count];
+                        for (int i = 0; i < Part.SubParts.Count; i++)
                         {
-                            SubParts[i] = this.Parts[Data.SubParts[i]];
+                            SubParts[i] = this.Parts[Part.SubParts[i]];
                         }
                         if (DoReturnIndependent)
                         {

@@ -139,7 +139,7 @@ namespace Almebex.Bcl.Protocol.Transfer
             while((CurrentFieldLength = Data[StartingIndex]) != 0)
             {
                 EnsureAvailable(StartingIndex + 1, CurrentFieldLength + 2, End);
-                string Name = EndianSafeBitConverter.GetString(Data, StartingIndex + 1, Data[StartingIndex]);
+                string FieldName = EndianSafeBitConverter.GetString(Data, StartingIndex + 1, Data[StartingIndex]);
                 StartingIndex += Data[StartingIndex];
                 StartingIndex++;
                 ushort CurrentValueLength = EndianSafeBitConverter.GetUShort(Data, ref StartingIndex);
@@ -147,7 +147,7 @@ namespace Almebex.Bcl.Protocol.Transfer
                 byte[] CurrentValue = new byte[CurrentValueLength];
                 Buffer.BlockCopy(Data, StartingIndex, CurrentValue, 0, CurrentValue.Length);
                 StartingIndex += CurrentValueLength;
-                auxiliaryFields.Add(Name, CurrentValue);
+                auxiliaryFields.Add(FieldName, CurrentValue);
             }
             StartingIndex++;
 
@@ -231,16 +231,16 @@ namespace Almebex.Bcl.Protocol.Transfer
             Result.Add(IsEmbeddedAsByte);
             foreach(var Field in AuxiliaryFields)
             {
-                var NameBytes2 = EndianSafeBitConverter.GetBytes(Field.Key);
+                var FieldNameBytes = EndianSafeBitConverter.GetBytes(Field.Key);
                 try
                 {
-                    Result.Add(checked((byte)NameBytes2.Length));
+                    Result.Add(checked((byte)FieldNameBytes.Length));
                 }
                 catch(OverflowException E)
                 {
                     throw new FormatException("The length of name of the auxiliary field \"" + Field.Key + "\" is too big.", E);
                 }
-                Result.AddRange(NameBytes2);
+                Result.AddRange(FieldNameBytes);
                 try
                 {
                     Result.AddRange(EndianSafeBitConverter.GetBytes(checked((ushort)Field.Value.Length)));

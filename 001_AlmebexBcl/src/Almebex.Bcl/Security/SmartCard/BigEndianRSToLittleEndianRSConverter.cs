@@ -50,10 +50,10 @@ namespace Almebex.Bcl.Security.SmartCard
                 throw new ArgumentNullException("Source");
             }
 
-            var temp1 = ArrayUtilities.Copy(Source, 0, Source.Length / 2);
-            var temp2 = ArrayUtilities.Copy(Source, Source.Length / 2, Source.Length / 2);
+            var R = ArrayUtilities.Copy(Source, 0, Source.Length / 2);
+            var S = ArrayUtilities.Copy(Source, Source.Length / 2, Source.Length / 2);
 
-            return ArrayUtilities.Concatenate(temp1.Reverse().ToArray(), temp2.Reverse().ToArray());
+            return ArrayUtilities.Concatenate(R.Reverse().ToArray(), S.Reverse().ToArray());
 
         }
 

@@ -229,8 +229,7 @@ namespace Almebex.Bcl.Security.Utility {
 				Entries.Add(new StorageEntry("D", true, false, D));
 			}
 
-			StorageObject Retval = new StorageObject("RsaKey", Entries);
-			return Retval;
+			return new StorageObject("RsaKey", Entries);
 		}
 
 		/// <summary>

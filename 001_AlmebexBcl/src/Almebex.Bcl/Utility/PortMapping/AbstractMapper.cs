@@ -138,9 +138,7 @@ namespace Almebex.Bcl.Utility.PortMapping
             using (var Source = new CancellationTokenSource(Timeout))
             {
                 var Discoverer = new NatDiscoverer();
-                var Device = await Discoverer.DiscoverDeviceAsync(this.Type, Source).ConfigureAwait(false);
-
-                return Device;
+                return await Discoverer.DiscoverDeviceAsync(this.Type, Source).ConfigureAwait(false);
             }
         }
 
