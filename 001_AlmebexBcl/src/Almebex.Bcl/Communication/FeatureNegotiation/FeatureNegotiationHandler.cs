@@ -147,11 +147,11 @@ namespace Almebex.Bcl.Communication.FeatureNegotiation
                     }
                     else
                     {
-                        var temp = feature.Value.FirstOrDefault(x =>
+                        var offeredFlag = feature.Value.FirstOrDefault(x =>
                             SelectableFeatures.Any(y => y.GetBytes().SequenceEqual(x)));
-                        if (temp != null)
+                        if (offeredFlag != null)
                         {
-                            flag = SelectableFeatures.Single(x => x.GetBytes().SequenceEqual(temp));
+                            flag = SelectableFeatures.Single(x => x.GetBytes().SequenceEqual(offeredFlag));
                         }
                     }
 

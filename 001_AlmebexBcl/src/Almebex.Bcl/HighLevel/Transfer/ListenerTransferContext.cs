@@ -221,15 +221,15 @@ namespace Almebex.Bcl.HighLevel.Transfer
                         Streams.Add(item.Key, item.Value);
                     }
 
-                    var continuously = Description.Elements.Values.Where(x =>
+                    var continuedElements = Description.Elements.Values.Where(x =>
                                                                          x.Type == ElementType.File
                                                                       && x.CompletedSize != 0
                                                                       && x.CompletedSize != x.Size)
                                          .ToList();
 
-                    if (continuously.Count > 0)
+                    if (continuedElements.Count > 0)
                     {
-                        await descriptor.SendAcceptanceAsync(continuously).ConfigureAwait(false);
+                        await descriptor.SendAcceptanceAsync(continuedElements).ConfigureAwait(false);
                     }
                     else
                     {

@@ -312,7 +312,7 @@ namespace Almebex.Bcl.Security.Storage
                 var arrays = new byte[this.Entries.Count + FieldCount][];
                 try
                 {
-                    int i = 7;
+                    int i = FieldCount;
 
                     arrays[1] = this.AuthenticationType.GetBytes();
                     arrays[3] = this.EncryptionType.GetBytes();

@@ -44,7 +44,7 @@ namespace Almebex.Bcl.Security.Storage
         public StorageObject(string Name, IEnumerable<StorageEntry> Entries, IEnumerable<StorageObject> Children)
             : this(Name, Entries)
         {
-            var child = Children?.ToList() ?? null;
+            var child = Children?.ToList();
             if (child == null)
             {
                 throw new ArgumentNullException(nameof(Children));
