@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Xml.Linq;
+using Almebex.Bcl.Protocol;
 using Almebex.Bcl.Security.Utility;
 using Almebex.Cli.Common;
 using Almebex.Cli.Initiating;
@@ -133,7 +134,7 @@ namespace Almebex.Cli
                         int Strength = Args.Length > 1 ? int.Parse(Args[1]) : 4096;
                         string ParametersPath = Path.Combine(AppDir, "DiffieHellmannParameters.xml");
                         ConsoleWriter.WriteLine("Generating Diffie-Hellmann parameters... This can take a while.");
-                        new XDocument(new DiffieHellmannKeyGenerator().GenerateDhParameter(Strength, Strength == 512 ? 1 : 128).GetXml()).Save(ParametersPath);
+                        new XDocument(new DiffieHellmannKeyGenerator().GenerateDhParameter(Strength, Strength == 512 ? Constants.TestDiffieHellmannCertaintyRequirement : Constants.RegularDiffieHellmannCertaintyRequirement).GetXml()).Save(ParametersPath);
                         ConsoleWriter.WriteLine($"Parameters saved at \"{ParametersPath}\"");
                     }
                     catch (Exception Exception)

@@ -64,7 +64,7 @@ namespace Almebex.Cli.Initiating
 
             string[] Address = Arguments[1].Split(' ', StringSplitOptions.RemoveEmptyEntries);
             Ip = IPAddress.TryParse(Address[0], out IPAddress Parsed) ? Parsed : Dns.GetHostAddresses(Address[0])[0];
-            Port = Address.Length > 1 ? int.Parse(Address[1]) : 13313;
+            Port = Address.Length > 1 ? int.Parse(Address[1]) : Constants.Port;
 
             string TransferName = null;
             bool IsRoot = false;

@@ -1,3 +1,4 @@
+using Almebex.Bcl.Protocol;
 using Almebex.Cli.Common;
 using System;
 using System.Net;
@@ -51,7 +52,7 @@ namespace Almebex.Cli.Listening
             UpnpTimeout = CommonSettings.EndingTimeout;
             IsUpnpEnabled = false;
             Ip = null;
-            Port = 13313;
+            Port = Constants.Port;
 
             for (int i = 1; i < Arguments.Length; i++)
             {
