@@ -53,9 +53,9 @@ namespace Almebex.Cli
                     {
                         case "-e":
                         case "--expiry":
-                            Year = uint.Parse(Arguments[i = i + 1]);
-                            Month = byte.Parse(Arguments[i = i + 1]);
-                            Day = byte.Parse(Arguments[i = i + 1]);
+                            Year = uint.Parse(Arguments[++i]);
+                            Month = byte.Parse(Arguments[++i]);
+                            Day = byte.Parse(Arguments[++i]);
                             break;
 
                         case "-t":
@@ -73,11 +73,11 @@ namespace Almebex.Cli
 
                         case "-d":
                         case "--derive":
-                            DerivationParamsList.Add(Arguments[i = i + 1]);
-                            DerivationParamsList.Add(Arguments[i = i + 1]);
-                            DerivationParamsList.Add(Arguments[i = i + 1]);
-                            DerivationParamsList.Add(Arguments[i = i + 1]);
-                            DerivationParamsList.Add(Arguments[i = i + 1]);
+                            DerivationParamsList.Add(Arguments[++i]);
+                            DerivationParamsList.Add(Arguments[++i]);
+                            DerivationParamsList.Add(Arguments[++i]);
+                            DerivationParamsList.Add(Arguments[++i]);
+                            DerivationParamsList.Add(Arguments[++i]);
                             break;
 
                         case "-a":

@@ -75,7 +75,7 @@ namespace Almebex.Cli.Common
                 PreviousSpeeds.Dequeue();
             ClearCurrentConsoleLine();
             ConsoleWriter.Write(PreviousSize / 1024 / 1024 + " / " + Transfer.TotalSize / 1024 / 1024 + " MiB, " +
-                                ((double)PreviousSize / (double)Transfer.TotalSize * 100).ToString("00.0") + "%, speed: " + PreviousSpeeds.Average().ToString("N1") + " megabits/s");
+                                ((double)PreviousSize / Transfer.TotalSize * 100).ToString("00.0") + "%, speed: " + PreviousSpeeds.Average().ToString("N1") + " megabits/s");
             Stopwatch.Restart();
         }
 

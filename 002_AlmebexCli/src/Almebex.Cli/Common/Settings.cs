@@ -4,6 +4,7 @@ using Almebex.Bcl.Communication.KeyExchange;
 using Almebex.Bcl.Communication.KeyNegotiation;
 using Almebex.Bcl.HighLevel.Utility;
 using Almebex.Bcl.Logging;
+using Almebex.Bcl.Protocol;
 using Almebex.Bcl.Protocol.FeatureFlags;
 using Almebex.Bcl.Security.Certificate;
 using Almebex.Bcl.Security.KeyDerivation;
@@ -108,9 +109,9 @@ namespace Almebex.Cli.Common
                 BufferSize: 5,
                 MaxMessagesPerTask: 1,
                 Parallelism: 0,
-                SendTimeout: 2 * 60 * 1000,
-                ReceiveTimeout: 2 * 60 * 1000,
-                EndingTimeout: 20 * 1000,
+                SendTimeout: Constants.RecommendedSendTimeout,
+                ReceiveTimeout: Constants.RecommendedReceiveTimeout,
+                EndingTimeout: Constants.RecommendedEndingTimeout,
                 SendSpeedLimit: SendSpeedLimit,
                 ReceiveSpeedLimit: ReceiveSpeedLimit,
                 Parameters,
@@ -135,7 +136,7 @@ namespace Almebex.Cli.Common
             IEnumerable<CipherFlag> OtherCiphers = new CipherFactory(new NonPooledArrayFactory()).GetAllRecommended();
             List<OptionalProcessingFlag> OtherFeatures = FeatureNegotiationHandler.SupportedFeatures;
 
-            foreach (string arg in Argument.Split(';').Select(x => x))
+            foreach (string arg in Argument.Split(';'))
             {
                 KeyExchangeFlag Exchange = OtherExchanges.FirstOrDefault(x => x.ToString() == arg);
                 CipherFlag Cipher = OtherCiphers.FirstOrDefault(x => x.ToString() == arg);
@@ -170,7 +171,7 @@ namespace Almebex.Cli.Common
             Ciphers.AddRange(new CipherFactory(new NonPooledArrayFactory()).GetAllRecommended());
             Features.AddRange(FeatureNegotiationHandler.SupportedFeatures);
 
-            foreach (string arg in Argument.Split(';').Select(x => x))
+            foreach (string arg in Argument.Split(';'))
             {
                 KeyExchangeFlag Exchange = Exchanges.FirstOrDefault(x => x.ToString() == arg);
                 CipherFlag Cipher = Ciphers.FirstOrDefault(x => x.ToString() == arg);
@@ -215,22 +216,22 @@ namespace Almebex.Cli.Common
         {
             List<KeyExchangeFlag> Source = UseRecommended ? KeyExchangeHandler.RecommendedKeyExchanges : KeyExchangeHandler.SupportedKeyExchanges;
 
-            List<KeyExchangeFlag> Issue = new List<KeyExchangeFlag>();
+            List<KeyExchangeFlag> Exchanges = new List<KeyExchangeFlag>();
 
             if (Parameter != null)
             {
-                Issue.AddRange(Source.Where(x => KeyExchangeHandler.IsParametersValidForExchange(Parameter, x)));
+                Exchanges.AddRange(Source.Where(x => KeyExchangeHandler.IsParametersValidForExchange(Parameter, x)));
             }
 
-            Issue.AddRange(Source.Where(x => !KeyExchangeHandler.DoesNeedParameters(x)));
-            Issue = Issue.Distinct().ToList();
+            Exchanges.AddRange(Source.Where(x => !KeyExchangeHandler.DoesNeedParameters(x)));
+            Exchanges = Exchanges.Distinct().ToList();
 
             if (DoFilterBasedOnPassword)
             {
-                Issue = Issue.Where(x => x.IsPasswordNeeded == IsTransferPasswordNeeded).ToList();
+                Exchanges = Exchanges.Where(x => x.IsPasswordNeeded == IsTransferPasswordNeeded).ToList();
             }
 
-            return Issue;
+            return Exchanges;
         }
 
         public int BufferSize { get; }

@@ -61,11 +61,11 @@ namespace Almebex.Cli.Initiating
                 () =>
                 {
                     ConsoleWriter.WriteLine($"Connecting to {Settings.Ip?.ToString()}:{Settings.Port.ToString()}...");
-                    Initiator solver = new Initiator(Settings.Ip, Settings.Port);
+                    Initiator initiator = new Initiator(Settings.Ip, Settings.Port);
                     ICommunicator connection;
                     try
                     {
-                        connection = solver.InitiateCommunicationAsync().Result;
+                        connection = initiator.InitiateCommunicationAsync().Result;
                     }
                     catch (AggregateException e)
                     {

@@ -194,10 +194,10 @@ namespace Almebex.Cli.Listening
                     {
                         cancellationTokenSource.Cancel();
                     }
-                }, ((TimeSpan, ulong)result) =>
+                }, result =>
                 {
-                    double speed = (result.Item2 / 1000d / 1000d) / result.Item1.TotalSeconds * 8;
-                    ConsoleWriter.WriteLine($"Transfer finished, elapsed time: {result.Item1.Minutes}:{result.Item1.Seconds:00}, average speed: {speed:N2} megabit/s");
+                    double speed = (result.TransferredBytes / 1000d / 1000d) / result.Elapsed.TotalSeconds * 8;
+                    ConsoleWriter.WriteLine($"Transfer finished, elapsed time: {result.Elapsed.Minutes}:{result.Elapsed.Seconds:00}, average speed: {speed:N2} megabit/s");
                 }, () =>
                 {
                     communicator?.AbortConnection();
@@ -234,7 +234,7 @@ namespace Almebex.Cli.Listening
                 Connection.SendSpeedLimit = Settings.CommonSettings.SendSpeedLimit;
                 Connection.ReceiveSpeedLimit = Settings.CommonSettings.ReceiveSpeedLimit;
                 // listen for handshake
-                ICommunicationContext context = Handhsake(Connection);
+                ICommunicationContext context = Handshake(Connection);
                 // listen for key negotiation
                 IKeyNegotiationResult negotiationResult = KeyNegotiation(context);
                 // listen for key exchange
@@ -336,7 +336,7 @@ namespace Almebex.Cli.Listening
             }
         }
 
-        protected virtual ICommunicationContext Handhsake(ICommunicator Communicator)
+        protected virtual ICommunicationContext Handshake(ICommunicator Communicator)
         {
             HandshakeHandler listener = new HandshakeHandler(Settings.CommonSettings.Manager, Settings.CommonSettings.Manager, new AlmebexCertificateFactory(), new AlmebexCertificateFactory().GetAllRecommended(), new PooledArrayFactory(ArrayPool<byte>.Shared));
             listener.OnCertificateSelected += (_, certificate) =>

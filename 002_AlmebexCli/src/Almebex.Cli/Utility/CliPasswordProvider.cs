@@ -79,26 +79,26 @@ namespace Almebex.Cli.Utility
         public Task<byte[]> GetPasswordAsync(CancellationToken Cancel)
         {
             bool Matched;
-            byte[] P1;
+            byte[] Password;
             
             do
             {
                 ConsoleWriter.Write("Please enter your password: ");
-                P1 = ReadPassword(Cancel);
+                Password = ReadPassword(Cancel);
                 ConsoleWriter.WriteLine();
 
                 ConsoleWriter.Write("Enter the password again: ");
-                byte[] P2 = ReadPassword(Cancel);
+                byte[] RepeatedPassword = ReadPassword(Cancel);
                 ConsoleWriter.WriteLine();
 
-                Matched = ArrayUtilities.Compare(P1, P2);
+                Matched = ArrayUtilities.Compare(Password, RepeatedPassword);
 
                 if (Matched)
-                    ArrayUtilities.Destroy(P2);
+                    ArrayUtilities.Destroy(RepeatedPassword);
                 else
                 {
-                    ArrayUtilities.Destroy(P1);
-                    ArrayUtilities.Destroy(P2);
+                    ArrayUtilities.Destroy(Password);
+                    ArrayUtilities.Destroy(RepeatedPassword);
 
                     ConsoleWriter.WriteLine("The provided passwords did not match. Please try again.");
                 }
@@ -106,7 +106,7 @@ namespace Almebex.Cli.Utility
             } while (!Matched && !Cancel.IsCancellationRequested);
 
 
-            return Task.FromResult(P1);
+            return Task.FromResult(Password);
         }
 
         private byte[] ReadPassword(CancellationToken Cancel)
