@@ -228,7 +228,6 @@ namespace Almebex.Cli.Listening
 
         protected virtual (TimeSpan Elapsed, ulong TransferredBytes) Receive(ICommunicator Connection)
         {
-            List<IClearable> ConnectionClearables = Clearables; // the clearables of this connection, emptied when it ends
             try
             {
                 Connection.SendSpeedLimit = Settings.CommonSettings.SendSpeedLimit;
@@ -241,15 +240,15 @@ namespace Almebex.Cli.Listening
                 IKeyExchangeResult exchangeResult = KeyExchange(context, negotiationResult);
 
                 // clean up clearables so that the key exchange's ones will be added
-                foreach (IClearable clearable in ConnectionClearables)
+                foreach (IClearable clearable in Clearables)
                 {
                     if (!clearable.IsCleared)
                     {
                         clearable.Clear();
                     }
                 }
-                ConnectionClearables.Clear();
-                ConnectionClearables.AddRange(exchangeResult.Clearables);
+                Clearables.Clear();
+                Clearables.AddRange(exchangeResult.Clearables);
                 // listen for feature negotiation
                 ICommunicationContext FeatureContext = FeatureNegotiation(exchangeResult);
 
@@ -325,14 +324,14 @@ namespace Almebex.Cli.Listening
             {
                 Connection.AbortConnection();
                 // clear all remaining clearables
-                foreach (IClearable clearable in ConnectionClearables)
+                foreach (IClearable clearable in Clearables)
                 {
                     if (!clearable.IsCleared)
                     {
                         clearable.Clear();
                     }
                 }
-                ConnectionClearables.Clear();
+                Clearables.Clear();
             }
         }
 
