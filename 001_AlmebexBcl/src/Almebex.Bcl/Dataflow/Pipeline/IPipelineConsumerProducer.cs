@@ -11,6 +11,6 @@ namespace Almebex.Bcl.Dataflow.Pipeline
         /// Recreates the source block of the pipeline element, allowing for the pipeline element to see new elements.
         /// </summary>
         /// <returns>The current instance of the <see cref="IPipelineConsumerProducer{TIn,TOut}"/>.</returns>
-        new IPipelineConsumerProducer<TIn, TOut> Recreate();
+        IPipelineConsumerProducer<TIn, TOut> Recreate();
     }
 }
