@@ -93,20 +93,20 @@ namespace Almebex.Bcl.Security.Storage
 
             foreach (StorageEntry entry in Top.Entries.Values)
             {
-                XElement temp = new XElement("StorageEntry", EndianSafeBitConverter.EncodeBase64(entry.GetValue()));
-                temp.SetAttributeValue("Type", "Entry");
-                temp.SetAttributeValue("Key", entry.Key);
+                XElement entryElement = new XElement("StorageEntry", EndianSafeBitConverter.EncodeBase64(entry.GetValue()));
+                entryElement.SetAttributeValue("Type", "Entry");
+                entryElement.SetAttributeValue("Key", entry.Key);
 
                 if (entry.ShouldValueBeEncrypted)
                 {
-                    temp.SetAttributeValue("IsEncrypted", "True");
+                    entryElement.SetAttributeValue("IsEncrypted", "True");
                 }
                 else
                 {
-                    temp.SetAttributeValue("IsEncrypted", "False");
+                    entryElement.SetAttributeValue("IsEncrypted", "False");
                 }
 
-                result.Add(temp);
+                result.Add(entryElement);
             }
 
             if (Top.Children.Count > 0)
