@@ -19,6 +19,12 @@ namespace Almebex.Tests
         }
 
         [Fact]
+        public void ParametersNeedEightBlocksOfMemoryForEachLane()
+        {
+            Assert.Throws<System.ArgumentException>(() => new Argon2Parameters(1, 8, 2, Argon2Type.id, new byte[16]));
+        }
+
+        [Fact]
         public void SensitiveArrayRefusesANegativeIndex()
         {
             using var Array = new SensitiveArray(4);

@@ -88,6 +88,16 @@ namespace Almebex.Tests
         }
 
         [Fact]
+        public void StoreAddsNothingBeforeItIsInitialized()
+        {
+            var Container = XmlStorageContainer.CreateWithArgon2(new Argon2Parameters(1, 64, 1, Argon2Type.id, new byte[16]), Path.Combine(TransferTests.NewFolder(), "CertStorage.xml"));
+            var Manager = new CertificateStorageManager(new AlmebexCertificateFactory(), Container);
+            ICertificate Own = new AlmebexCertificateFactory().Generate("Alice", DateTime.Now.AddYears(1), CertificateFlag.Almebex, AsymmetricAuthenticationFlag.EcDsaSha256P521);
+
+            Assert.Throws<InvalidOperationException>(() => Manager.AddOwn(Own));
+        }
+
+        [Fact]
         public async Task StoreRefusesAWrongPassword()
         {
             string AppDir = GenerateCertificate("Alice", "secret");

@@ -1,4 +1,9 @@
 using System.IO;
+using Almebex.Bcl.Security.Utility;
+using Almebex.Bcl.Utility;
+using Org.BouncyCastle.Asn1.Nist;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Math.EC;
 using Xunit;
 
 namespace Almebex.Tests
@@ -36,6 +41,34 @@ namespace Almebex.Tests
             Assert.Contains("Used key exchange: DHE 512", Peers.Listener.Text);
             Assert.Contains("Checking the other side's parameters.", Peers.Listener.Text);
             Assert.Equal(System.IO.File.ReadAllBytes(File), System.IO.File.ReadAllBytes(Path.Combine(SaveDir, "file.bin")));
+        }
+
+        [Fact]
+        public void ExchangeSharedOnlyAsNoExchangeIsRefused()
+        {
+            string File = Path.Combine(TransferTests.NewFolder(), "file.bin");
+            System.IO.File.WriteAllBytes(File, TransferTests.RandomBytes(1000));
+            using var Peers = new TransferTests.Peers(null, null, "-w", "EX-NO;EX-ECDHEP521;CPH-AES256CBC-HMACSHA256");
+
+            using var Initiator = Peers.Initiate("-w", "EX-TEST-DHE512;EX-NO;CPH-AES256CBC-HMACSHA256", File);
+            Peers.Trust(Initiator);
+
+            Initiator.WaitFor("Key negotiation was refused by the other side.");
+            Peers.Listener.WaitFor("Continue listening? [y / N]");
+        }
+
+        [Fact]
+        public void EcPublicKeyWithACoordinateAboveTheGroupOrderIsValid()
+        {
+            ECCurve Curve = NistNamedCurves.GetByName("P-256").Curve;
+            BigInteger X = Curve.Field.Characteristic.Subtract(BigInteger.One);
+            ECFieldElement Y;
+            while ((Y = Curve.FromBigInteger(X).Square().Add(Curve.A).Multiply(Curve.FromBigInteger(X)).Add(Curve.B).Sqrt()) == null)
+                X = X.Subtract(BigInteger.One);
+            var Utilities = new EcKeyUtilities();
+
+            Assert.True(X.CompareTo(Curve.Order) > 0);
+            Assert.True(Utilities.ValidateForDh(new EcKey(EndianSafeBitConverter.BcBigIntegerToBytes(X), EndianSafeBitConverter.BcBigIntegerToBytes(Y.ToBigInteger()), null, "P-256", Utilities.GetIdForNistStrength(256))));
         }
 
         [Fact]

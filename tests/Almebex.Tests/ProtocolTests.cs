@@ -1,10 +1,17 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using Almebex.Bcl.Communication.Cipher;
 using Almebex.Bcl.Communication.Utility;
 using Almebex.Bcl.Dataflow;
+using Almebex.Bcl.Dataflow.Pipeline;
 using Almebex.Bcl.Protocol;
+using Almebex.Bcl.Protocol.FeatureFlags;
 using Almebex.Bcl.Protocol.Packets;
 using Almebex.Bcl.Protocol.Transfer;
+using Almebex.Bcl.Utility;
+using Almebex.Bcl.Utility.Arrays;
 using Xunit;
 
 namespace Almebex.Tests
@@ -29,6 +36,22 @@ namespace Almebex.Tests
             Assert.Equal(new byte[] { 1, 2 }, Parsed.AuxiliaryFields["Note"]);
             Assert.Equal("file.bin", Parsed.Elements[1].GetPath());
             Assert.Equal(2, Parsed.Elements.Count);
+        }
+
+        [Fact]
+        public void OfferWithAnEmptyFeatureFlagIsRefused()
+        {
+            var Offer = new Dictionary<string, IEnumerable<byte[]>> { ["Category"] = new[] { new byte[0], new byte[] { 7 } } };
+
+            Assert.Throws<ArgumentException>(() => new FeatureNegotiationPacket(new NonPooledArrayFactory()).CreateOffer(Offer, new DefaultValueFactory().CreateDefaultStructure(0)));
+        }
+
+        [Fact]
+        public void CipherThatNeedsNoContainerIsRefusedAsSuch()
+        {
+            var Error = Assert.Throws<ArgumentException>(() => new CipherFactory(new NonPooledArrayFactory()).CreateCipher(CipherFlag.None, new byte[0], true, new PipelineSettings(CancellationToken.None, 1, 1, 1)));
+
+            Assert.Equal("Cipher", Error.ParamName);
         }
 
         [Fact]

@@ -119,7 +119,7 @@ namespace Almebex.Bcl.Communication.Cipher
             if(Cipher == null) throw new ArgumentNullException(nameof(Cipher));
             if(Key == null) throw new ArgumentNullException(nameof(Key));
             if(Settings == null) throw new ArgumentNullException(nameof(Settings));
-            if(Cipher == CipherFlag.HmacSha256)
+            if(!IsCipherNeeded(Cipher))
                 throw new ArgumentException("The specified cipher does not need a cipher container.", nameof(Cipher));
             if (Key.Length != GetKeyLength(Cipher))
                 throw new ArgumentException("The key was not of the required length.", nameof(Key));

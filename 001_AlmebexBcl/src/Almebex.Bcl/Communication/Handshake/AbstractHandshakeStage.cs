@@ -30,7 +30,7 @@ namespace Almebex.Bcl.Communication.Handshake
             int packetCount = 1;
             while (packet.IsContinued())
             {
-                if (packetCount > MaximalPacketCount)
+                if (packetCount >= MaximalPacketCount)
                 {
                     Logger.Log(this, LogLevel.Error, "The packets in the exchange contained more elements", nameof(GetPackets));
                     throw new ProtocolException("The certificate exchange response contained multiple packets. The connection was terminated.");

@@ -173,7 +173,15 @@ namespace Almebex.Bcl.Communication.KeyNegotiation
                     throw ExceptionInstance;
                 }
 
-                ChoosenKeyExchange = SupportedExchanges.First(x => Offered.Exchanges.Any(y => y.SequenceEqual(x.GetBytes()) && x != KeyExchangeFlag.None));
+                ChoosenKeyExchange = SupportedExchanges.FirstOrDefault(x => Offered.Exchanges.Any(y => y.SequenceEqual(x.GetBytes()) && x != KeyExchangeFlag.None));
+
+                if (ChoosenKeyExchange == null)
+                {
+                    Logger.Log(this, LogLevel.Error, "Cryptographic algorithm types received during negotiation were not supported.", "ListenForKeyNegotiationAsync");
+
+                    await Listener.SendRefusalAsync().ConfigureAwait(false);
+                    throw new KeyNegotiationRefusedException("Cryptographic algorithm types received during negotiation were not supported.");
+                }
             }
 
             await Listener.SendResponseAsync(ChoosenKeyExchange.GetBytes(), ChoosenCipher.GetBytes()).ConfigureAwait(false);

@@ -21,8 +21,8 @@ namespace Almebex.Bcl.Protocol.Packets
         /// <summary>
         /// Create an offer to share features.
         /// </summary>
-        /// <param name="FeatureFlags">A list of category -> flags. The flags can't be more
-        /// than <see cref="byte.MaxValue"/> nor categories.</param>
+        /// <param name="FeatureFlags">A list of category -> flags. The flags can't be empty nor
+        /// more than <see cref="byte.MaxValue"/> nor categories.</param>
         /// <param name="Structure">Which structure of packet to use.</param>
         /// <returns>The bytes of the packet.</returns>
         /// <exception cref="ArgumentNullException"><paramref name="FeatureFlags"/> is
@@ -47,6 +47,7 @@ namespace Almebex.Bcl.Protocol.Packets
                 FlagList.AddRange(Name);
                 foreach (byte[] Flag in Category.Value)
                 {
+                    if (Flag.Length == 0) throw new ArgumentException("Feature flag can't be empty.", nameof(FeatureFlags));
                     try { FlagList.Add(checked((byte)Flag.Length)); }
                     catch (OverflowException e)
                     {

@@ -192,6 +192,11 @@ namespace Almebex.Bcl.Security.Storage
 
         public StorageObject Add(StorageObject Object)
         {
+            if (!this.IsInitialized)
+            {
+                throw new InvalidOperationException("The class has not been initialized.");
+            }
+
             if (Object == null)
             {
                 throw new ArgumentNullException(nameof(Object));

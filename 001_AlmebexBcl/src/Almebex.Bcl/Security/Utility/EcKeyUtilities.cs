@@ -191,7 +191,7 @@ namespace Almebex.Bcl.Security.Utility
             if(qx.CompareTo(BigInteger.Zero) < 0)
                 return false;
 
-            if(point.Curve.Order.Subtract(BigInteger.One).CompareTo(qx) < 0)
+            if(point.Curve.Field.Characteristic.Subtract(BigInteger.One).CompareTo(qx) < 0)
                 return false;
 
             var qy = EndianSafeBitConverter.BytesToBcBigInteger(Key.Y);
@@ -199,7 +199,7 @@ namespace Almebex.Bcl.Security.Utility
             if(qy.CompareTo(BigInteger.Zero) < 0)
                 return false;
 
-            if(point.Curve.Order.Subtract(BigInteger.One).CompareTo(qy) < 0)
+            if(point.Curve.Field.Characteristic.Subtract(BigInteger.One).CompareTo(qy) < 0)
                 return false;
 
             return point.IsValid();

@@ -151,7 +151,7 @@ namespace Almebex.Bcl.Security.KeyDerivation.Argon2
         /// <exception cref="ArgumentException">
         /// Time cost is too small. Must be at least 1. - TimeCost
         /// or
-        /// Memory cost is too small. Must be at least 8. - MemoryCost
+        /// Memory cost is too small. Must be at least 8 times the parallelism. - MemoryCost
         /// or
         /// Memory cost is too big. Must be at most 2,097,152. - MemoryCost
         /// or
@@ -164,8 +164,8 @@ namespace Almebex.Bcl.Security.KeyDerivation.Argon2
         {
             if (TimeCost < 1)
                 throw new ArgumentException("Time cost is too small. Must be at least 1.", nameof(TimeCost));
-            if (MemoryCost < 8)
-                throw new ArgumentException("Memory cost is too small. Must be at least 8.", nameof(MemoryCost));
+            if (MemoryCost < 8 * Parallelism)
+                throw new ArgumentException("Memory cost is too small. Must be at least 8 times the parallelism.", nameof(MemoryCost));
             if (MemoryCost > 2_097_152)
                 throw new ArgumentException("Memory cost is too big. Must be at most 2,097,152.", nameof(MemoryCost));
             if (Parallelism < 1)
