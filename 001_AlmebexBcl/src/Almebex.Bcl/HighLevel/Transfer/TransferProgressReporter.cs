@@ -147,11 +147,11 @@ namespace Almebex.Bcl.HighLevel.Transfer
                         if (!Cancel.IsCancellationRequested)
                         {
                             Update();
-                            SpeedMeasurer.Change(RefreshInterval, -1);
+                            SpeedMeasurer?.Change(RefreshInterval, -1);
                         }
                         else
                         {
-                            SpeedMeasurer.Change(-1, -1);
+                            SpeedMeasurer?.Change(-1, -1);
                         }
                     }
                 }, null, RefreshInterval, -1);
@@ -194,6 +194,7 @@ namespace Almebex.Bcl.HighLevel.Transfer
             {
                 Stopwatch.Stop();
                 SpeedMeasurer?.Dispose();
+                SpeedMeasurer = null;
             }
         }
 

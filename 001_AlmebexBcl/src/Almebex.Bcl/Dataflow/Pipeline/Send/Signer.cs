@@ -11,7 +11,7 @@ namespace Almebex.Bcl.Dataflow.Pipeline.Send
 		protected virtual IMessageSigner MessageSigner { get; }
 
 		public Signer(PipelineSettings Settings, IMessageSigner MessageSigner)
-			: base(Settings, MessageSigner.IsParalleliseable ? Settings.Parallelism : 1)
+			: base(Settings, (MessageSigner ?? throw new ArgumentNullException(nameof(MessageSigner))).IsParalleliseable ? Settings.Parallelism : 1)
 		{
 			this.MessageSigner = MessageSigner ?? throw new ArgumentNullException(nameof(MessageSigner));
 		}
