@@ -10,7 +10,7 @@ namespace Almebex.Bcl.Dataflow
     /// <remarks>
     /// Processors constantly running a loop checking for the IsPauseSignaled flag. If its set, orderly execution shall be aborted, until a continuation is signaled by controlling thread.
     /// </remarks>
-    public class PauseHandler
+    public class PauseHandler : IDisposable
     {
         /// <summary>
         /// Flag indicating that a pause request was siganled which has not been continued.
@@ -39,6 +39,11 @@ namespace Almebex.Bcl.Dataflow
         protected CancellationToken Cancel { get; }
 
         /// <summary>
+        /// Registration of the continuation's cancellation on <see cref="Cancel"/>.
+        /// </summary>
+        protected CancellationTokenRegistration CancelRegistration { get; }
+
+        /// <summary>
         /// Creates a new pause handler instance.
         /// </summary>
         /// <param name="Cancel">
@@ -48,7 +53,7 @@ namespace Almebex.Bcl.Dataflow
         {
             this.Cancel = Cancel;
 
-            this.Cancel.Register(() =>
+            CancelRegistration = this.Cancel.Register(() =>
             {
                 ContinuationSource?.TrySetCanceled();
             });
@@ -126,5 +131,10 @@ namespace Almebex.Bcl.Dataflow
         /// This method has no functional effect. It may be used to informm other components about the pause state beeing inactive.
         /// </remarks>
         public void SetUnPaused() => IsCurrentlyPaused = false;
+
+        /// <summary>
+        /// Releases the registration on the cancellation token.
+        /// </summary>
+        public void Dispose() => CancelRegistration.Dispose();
     }
 }

@@ -47,7 +47,15 @@ namespace Almebex.Bcl.Communication.Initiation
                 );
             }
             var socket = new Socket(RemoteAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-            await Task.Factory.FromAsync(socket.BeginConnect, socket.EndConnect, new IPEndPoint(RemoteAddress, Port), null).ConfigureAwait(false);
+            try
+            {
+                await Task.Factory.FromAsync(socket.BeginConnect, socket.EndConnect, new IPEndPoint(RemoteAddress, Port), null).ConfigureAwait(false);
+            }
+            catch
+            {
+                socket.Dispose();
+                throw;
+            }
             if (Logger.IsInformationLoggingEnabled)
             {
                 Logger.Log(

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -34,6 +35,8 @@ namespace Almebex.Bcl.HighLevel.Transfer
         private ICertificate otherCertificate;
 
         private CancellationTokenRegistration tokenRegistration;
+
+        private PropertyChangedEventHandler settingsChanged;
 
         /// <summary>
         ///     Gets/sets the communicator used for the communication, is preinitialized by child classes.
@@ -254,7 +257,7 @@ namespace Almebex.Bcl.HighLevel.Transfer
                 this.Communicator.SendSpeedLimit = Settings.SendSpeedLimit;
                 this.Communicator.ReceiveSpeedLimit = Settings.ReceiveSpeedLimit;
 
-                Settings.PropertyChanged += (sender, args) =>
+                settingsChanged = (sender, args) =>
                                             {
                                                 if (args.PropertyName == nameof(Settings.SendSpeedLimit))
                                                 {
@@ -265,6 +268,7 @@ namespace Almebex.Bcl.HighLevel.Transfer
                                                     this.Communicator.ReceiveSpeedLimit = Settings.ReceiveSpeedLimit;
                                                 }
                                             };
+                Settings.PropertyChanged += settingsChanged;
 
                 tokenRegistration = Cancel.Register(() =>
                                                     {
@@ -331,6 +335,7 @@ namespace Almebex.Bcl.HighLevel.Transfer
                     Reporter.Dispose();
 
                     tokenRegistration.Unregister();
+                    Settings.PropertyChanged -= settingsChanged;
                     foreach (var stream in Streams.Values)
                     {
                         stream.Dispose();

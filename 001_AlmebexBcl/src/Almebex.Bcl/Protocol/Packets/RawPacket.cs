@@ -225,6 +225,10 @@ namespace Almebex.Bcl.Protocol.Packets
                         }
                         else
                         {
+                            if (this.Parts.ContainsKey(PartKey))
+                            {
+                                this.Parts[PartKey].Dispose();
+                            }
                             this.Parts[PartKey] = ArrayUtilities.Concatenate(this.ArrayFactory, SubParts);
                             Return = this.Parts[PartKey];
                         }

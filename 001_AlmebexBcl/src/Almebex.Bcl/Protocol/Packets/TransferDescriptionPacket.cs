@@ -74,7 +74,7 @@ namespace Almebex.Bcl.Protocol.Packets
                 throw new ArgumentNullException(nameof(Packets));
             }
 
-            var Data = this.AssembleBinaryData(Packets, KnownPacketTypes.TransferDescriptionRequest);
+            using var Data = this.AssembleBinaryData(Packets, KnownPacketTypes.TransferDescriptionRequest);
             int Place = 0;
             ushort Length = EndianSafeBitConverter.GetUShort(Data.GetUnderlyingArray(), ref Place);
             return EndianSafeBitConverter.GetString(Data.GetUnderlyingArray(), Place, Length);
@@ -238,7 +238,7 @@ namespace Almebex.Bcl.Protocol.Packets
                 throw new ArgumentNullException(nameof(Description));
             }
 
-            var Data = this.AssembleBinaryData(Packets, KnownPacketTypes.TransferDescriptionAnswer);
+            using var Data = this.AssembleBinaryData(Packets, KnownPacketTypes.TransferDescriptionAnswer);
 
             bool IsAcceptance;
 
@@ -298,7 +298,7 @@ namespace Almebex.Bcl.Protocol.Packets
                     return false;
                 }
             }
-            var Data = this.AssembleBinaryData(Packets, KnownPacketTypes.TransferDescriptionAnswer);
+            using var Data = this.AssembleBinaryData(Packets, KnownPacketTypes.TransferDescriptionAnswer);
 
             return Data.GetUnderlyingArray().Copy(1, Data[0]).Compare(EndianSafeBitConverter.GetBytes("REFUSE"));
         }

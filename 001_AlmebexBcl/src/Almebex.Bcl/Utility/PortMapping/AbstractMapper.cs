@@ -70,7 +70,11 @@ namespace Almebex.Bcl.Utility.PortMapping
         
         public async Task ReleaseAsync(PortMap Map, int Timeout)
         {
-            var ToRelease = this.Mappings.Find(x => Map.Equals(x));
+            Mapping ToRelease;
+            lock (this.Sync)
+            {
+                ToRelease = this.Mappings.Find(x => Map.Equals(x));
+            }
 
             if (ToRelease == null)
                 throw new ArgumentException("The provided mapping is not managed by this instance of the mapper.");

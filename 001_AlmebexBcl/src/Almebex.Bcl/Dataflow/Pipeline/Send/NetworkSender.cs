@@ -57,7 +57,8 @@ namespace Almebex.Bcl.Dataflow.Pipeline.Send
 				await Communicator.InitiateCloseAsync().ConfigureAwait(false);
 				if (Logger.IsInformationLoggingEnabled)
 					Logger.Log(this, LogLevel.Information, "Network receiver finished, closing outgoing communication.");
-			}, TaskContinuationOptions.OnlyOnRanToCompletion);
+			}, TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap().ContinueWith(task =>
+				Logger.Log(this, LogLevel.Error, "Closing outgoing communication failed.", task.Exception), TaskContinuationOptions.OnlyOnFaulted);
 		}
 
 		public Task<bool> AddItemAsync(IArray Item)
