@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Almebex.Bcl.Security.Utility;
 using Almebex.Bcl.Utility;
 using Org.BouncyCastle.Asn1.Nist;
@@ -40,6 +41,7 @@ namespace Almebex.Tests
             Peers.Listener.WaitFor("Continue listening? [y / N]");
             Assert.Contains("Used key exchange: DHE 512", Peers.Listener.Text);
             Assert.Contains("Checking the other side's parameters.", Peers.Listener.Text);
+            Assert.Matches(@"\d\d:\d\d:\d\d\.\d{3}: Information - ", Peers.Listener.Text);
             Assert.Equal(System.IO.File.ReadAllBytes(File), System.IO.File.ReadAllBytes(Path.Combine(SaveDir, "file.bin")));
         }
 
@@ -82,14 +84,16 @@ namespace Almebex.Tests
             Assert.Contains("Parameters could not be parsed from \"" + Path.Combine(AppDir, "DiffieHellmannParameters.xml") + "\".", Output);
         }
 
-        [Fact]
-        public void WhitelistWithoutKeyExchangeIsRefused()
+        [Theory]
+        [InlineData("The provided combination of cryptographic algorithms were not valid.", "-w", "CPH-AES256CBC-HMACSHA256")]
+        [InlineData("The whitelist option needs a list of algorithms and features.", "-w")]
+        public void WrongWhitelistIsRefused(string Message, params string[] Whitelist)
         {
             string AppDir = CertificateTests.GenerateCertificate("Alice", "alice");
 
-            string Output = CliProcess.Run(AppDir, "alice\nalice\n", "listen", "-i", "127.0.0.1", "-w", "CPH-AES256CBC-HMACSHA256");
+            string Output = CliProcess.Run(AppDir, "alice\nalice\n", new[] { "listen", "-i", "127.0.0.1" }.Concat(Whitelist).ToArray());
 
-            Assert.Contains("The provided combination of cryptographic algorithms were not valid.", Output);
+            Assert.Contains(Message, Output);
         }
     }
 }

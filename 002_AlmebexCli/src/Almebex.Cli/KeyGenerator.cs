@@ -38,7 +38,8 @@ namespace Almebex.Cli
             string Name = Arguments[1];
 
             // Assign parameters to default values
-            (uint Year, byte Month, byte Day) = (Convert.ToUInt32(DateTime.Now.Year + 1), (byte)DateTime.Now.Month, (byte)DateTime.Now.Day);
+            DateTime DefaultExpiry = DateTime.Now.AddYears(1);
+            (uint Year, byte Month, byte Day) = (Convert.ToUInt32(DefaultExpiry.Year), (byte)DefaultExpiry.Month, (byte)DefaultExpiry.Day);
             List<string> DerivationParamsList = new List<string>();
             FeatureFlags.AsymmetricAuthenticationFlag Cert = FeatureFlags.AsymmetricAuthenticationFlag.EcDsaSha256P521;
             bool Auto = false;
@@ -97,7 +98,7 @@ namespace Almebex.Cli
                 }
                 catch (Exception Exception)
                 {
-                    throw new ArgumentException("Could not parse argument.", Exception.Message);
+                    throw new ArgumentException("Could not parse argument: " + Exception.Message, Exception);
                 }
             }
 

@@ -102,7 +102,7 @@ namespace Almebex.Cli.Common
         private static string GetTime()
         {
             DateTime now = DateTime.Now;
-            return $"{now.Hour.ToString("00")}:{now.Minute.ToString("00")}:{now.Second.ToString("00")}.{now.Millisecond.ToString("0000")}";
+            return $"{now.Hour.ToString("00")}:{now.Minute.ToString("00")}:{now.Second.ToString("00")}.{now.Millisecond.ToString("000")}";
         }
         private static string IndentString(string Input)
         {

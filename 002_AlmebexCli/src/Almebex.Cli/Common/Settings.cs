@@ -63,7 +63,7 @@ namespace Almebex.Cli.Common
                 {
                     case "--whitelist":
                     case "-w":
-                        WhitelistFeatures(Arguments[++i], Exchanges, Ciphers, Features, DoFilterBasedOnPassword, IsTransferPasswordNeeded);
+                        WhitelistFeatures((i + 1 < Arguments.Length) ? Arguments[++i] : throw new ArgumentException("The whitelist option needs a list of algorithms and features."), Exchanges, Ciphers, Features, DoFilterBasedOnPassword, IsTransferPasswordNeeded);
                         break;
                     case "--blacklist":
                     case "-b":

@@ -105,6 +105,8 @@ namespace Almebex.Cli.Utility
 
             } while (!Matched && !Cancel.IsCancellationRequested);
 
+            if (!Matched)
+                return Task.FromCanceled<byte[]>(Cancel);
 
             return Task.FromResult(Password);
         }
