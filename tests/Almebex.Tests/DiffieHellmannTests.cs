@@ -86,6 +86,7 @@ namespace Almebex.Tests
 
         [Theory]
         [InlineData("The provided combination of cryptographic algorithms were not valid.", "-w", "CPH-AES256CBC-HMACSHA256")]
+        [InlineData("The provided combination of cryptographic algorithms were not valid.", "-w", "EX-ECDHEP521")]
         [InlineData("The whitelist option needs a list of algorithms and features.", "-w")]
         public void WrongWhitelistIsRefused(string Message, params string[] Whitelist)
         {

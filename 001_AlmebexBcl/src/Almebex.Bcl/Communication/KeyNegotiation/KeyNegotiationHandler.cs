@@ -61,6 +61,9 @@ namespace Almebex.Bcl.Communication.KeyNegotiation
             if (SupportedExchanges == null) throw new ArgumentNullException(nameof(SupportedExchanges));
             if (SupportedCiphers == null) throw new ArgumentNullException(nameof(SupportedCiphers));
 
+            // a category is left without any algorithm
+            if (!SupportedExchanges.Any() || !SupportedCiphers.Any()) return false;
+
             // no encryption is offered but only key exchange algorithms are specified
             if (SupportedCiphers.Any(x => x == CipherFlag.None))
             {
